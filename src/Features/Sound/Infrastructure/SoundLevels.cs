@@ -1,0 +1,134 @@
+/*
+ * Reads the per-slider mute levels from the configuration and turns them into volume factors for
+ * the game's sounds. Factor and UngroupedMasterFactor both return 1 unless SoundFeature.Instance
+ * exists and is running, so they leave sounds unscaled while the feature is off.
+ * Category-to-slider mapping goes through ToSlider, and slider-to-entry mapping through EntryOf.
+ * Read turns a missing entry into 0, so mute lookups never throw on an unbound setting.
+ */
+namespace SuperSoundSliderThingPlus.Features.Sound.Infrastructure
+{
+    using BepInEx.Configuration;
+    using KydlCore.Common;
+    using KydlCore.Core;
+    using UnityEngine;
+    using SuperSoundSliderThingPlus.Configuration;
+    using SuperSoundSliderThingPlus.Core;
+    using SuperSoundSliderThingPlus.Features.Sound.Domain;
+    using SuperSoundSliderThingPlus.Integrations.Valheim;
+
+    /// <summary>
+    /// The mute of each slider, in one place. Read straight out of the configuration.
+    /// </summary>
+    internal static class SoundLevels
+    {
+        /// <summary>
+        /// How much a category's sound is scaled down. One when the mixer is not running, so
+        /// nothing here ever touches the game's own sound.
+        /// </summary>
+        internal static float Factor(SoundCategory category)
+        {
+            // Each of three checks falls back to 1: no running feature, MasterMute not yet bound,
+            // or GroupOn reporting the slider's group as off under the menu-sounds and special
+            // switches.
+            SoundFeature feature = SoundFeature.Instance;
+            if (feature == null || !feature.Running || ModSettings.MasterMute == null) { if (RuleLog.IsOn()) { ModLog.Every("SoundLevels.Factor:21", 2.0, $"SoundLevels.Factor: returns 1f (line 21) - inputs (category={category})"); } return 1f; }
+            if (!SoundMixRules.GroupOn(
+                    ToSlider(category),
+                    ModSettings.MenuSoundsOn,
+                    ModSettings.SpecialOn)) { if (RuleLog.IsOn()) { ModLog.Every("SoundLevels.Factor:23", 2.0, $"SoundLevels.Factor: returns 1f (line 23) - inputs (category={category})"); } return 1f; }
+            // The mute comes from the category's own slider via ToSlider. A rejected factor is
+            // logged and replaced by 1, so a bad setting leaves the sound unscaled instead of
+            // failing.
+            OperationResponse<float> factor =
+                SoundMixRules.Factor(0f, MuteOf(category));
+            if (!factor.IsSuccess)
+            {
+                ModLog.Warn("SoundLevels: " + category.ToString()
+                    + " factor rejected - " + factor.Reason
+                    + " (the sound is left alone)");
+            }
+            if (!factor.IsSuccess) { return 1f; }
+            return factor.Value;
+        }
+
+        /// <summary>
+        /// The one master slider's part in a game sound: the square root of the game's master
+        /// volume. 1 while the feature is missing or not running, so nothing here ever touches
+        /// the game's own sound.
+        /// </summary>
+        internal static float UngroupedMasterFactor()
+        {
+            if (RuleLog.IsOn()) { ModLog.Every("SoundLevels.UngroupedMasterFactor", 2.0, $"SoundLevels.UngroupedMasterFactor: feature={SoundFeature.Instance != null}, running={SoundFeature.Instance != null && SoundFeature.Instance.Running}"); }
+            SoundFeature feature = SoundFeature.Instance;
+            // Unlike Factor, this checks neither MasterMute nor GroupOn. Example: a game master
+            // volume of 0.25 gives 0.5, and 1 gives 1, so quiet settings are scaled down less than
+            // linearly.
+            if (feature == null || !feature.Running) { if (RuleLog.IsOn()) { ModLog.Every("SoundLevels.UngroupedMasterFactor:35", 2.0, $"SoundLevels.UngroupedMasterFactor: returns 1f (line 35) - when feature == null || !feature.Running: feature={feature}"); } return 1f; }
+            { float _r = Mathf.Sqrt(GameVolume.Master()); if (RuleLog.IsOn()) { ModLog.Every("SoundLevels.UngroupedMasterFactor:36", 2.0, $"SoundLevels.UngroupedMasterFactor: returns {_r} (line 36)"); } return _r; }
+        }
+
+        /// <summary>
+        /// Category overload. It maps through ToSlider, so an unlisted category reads the Effects
+        /// entry.
+        /// </summary>
+        internal static float MuteOf(SoundCategory category)
+        {
+            return Read(EntryOf(ToSlider(category)));
+        }
+
+        /// <summary>
+        /// Maps a slider to its configuration entry. Effects and any value not listed get
+        /// EffectsMute. Callers reading a level go through Read, which accepts a null entry.
+        /// </summary>
+        internal static ConfigEntry<float> EntryOf(SoundSlider slider)
+        {
+            if (RuleLog.IsOn()) { ModLog.Every("SoundLevels.EntryOf", 2.0, $"SoundLevels.EntryOf(slider={slider})"); }
+            switch (slider)
+            {
+                case SoundSlider.Master: { var _r = ModSettings.MasterMute; if (RuleLog.IsOn()) { ModLog.Every("SoundLevels.EntryOf:48", 2.0, $"SoundLevels.EntryOf: returns {_r} (line 48)"); } return _r; }
+                case SoundSlider.Weather: { var _r = ModSettings.WeatherMute; if (RuleLog.IsOn()) { ModLog.Every("SoundLevels.EntryOf:49", 2.0, $"SoundLevels.EntryOf: returns {_r} (line 49)"); } return _r; }
+                case SoundSlider.WolfPup: { var _r = ModSettings.WolfPupMute; if (RuleLog.IsOn()) { ModLog.Every("SoundLevels.EntryOf:50", 2.0, $"SoundLevels.EntryOf: returns {_r} (line 50)"); } return _r; }
+                case SoundSlider.ShieldGenerator: { var _r = ModSettings.ShieldGeneratorMute; if (RuleLog.IsOn()) { ModLog.Every("SoundLevels.EntryOf:51", 2.0, $"SoundLevels.EntryOf: returns {_r} (line 51)"); } return _r; }
+                case SoundSlider.ChickenLove: { var _r = ModSettings.ChickenLoveMute; if (RuleLog.IsOn()) { ModLog.Every("SoundLevels.EntryOf:52", 2.0, $"SoundLevels.EntryOf: returns {_r} (line 52)"); } return _r; }
+                case SoundSlider.Portal: { var _r = ModSettings.PortalMute; if (RuleLog.IsOn()) { ModLog.Every("SoundLevels.EntryOf:53", 2.0, $"SoundLevels.EntryOf: returns {_r} (line 53)"); } return _r; }
+                case SoundSlider.Music: { var _r = ModSettings.MusicMute; if (RuleLog.IsOn()) { ModLog.Every("SoundLevels.EntryOf:54", 2.0, $"SoundLevels.EntryOf: returns {_r} (line 54)"); } return _r; }
+                default: { var _r = ModSettings.EffectsMute; if (RuleLog.IsOn()) { ModLog.Every("SoundLevels.EntryOf:55", 2.0, $"SoundLevels.EntryOf: returns {_r} (line 55)"); } return _r; }
+            }
+        }
+
+        /// <summary>
+        /// Slider overload, used by SoundFeature to compare the synced sliders with the game and to
+        /// push them.
+        /// </summary>
+        internal static float MuteOf(SoundSlider slider)
+        {
+            return Read(EntryOf(slider));
+        }
+
+        /// <summary>
+        /// Each listed category maps to the slider of the same name. Any other category falls to
+        /// Effects and is therefore scaled by the effects slider.
+        /// </summary>
+        private static SoundSlider ToSlider(SoundCategory category)
+        {
+            if (RuleLog.IsOn()) { ModLog.Every("SoundLevels.ToSlider", 2.0, $"SoundLevels.ToSlider(category={category})"); }
+            switch (category)
+            {
+                case SoundCategory.Weather: { var _r = SoundSlider.Weather; if (RuleLog.IsOn()) { ModLog.Every("SoundLevels.ToSlider:67", 2.0, $"SoundLevels.ToSlider: returns {_r} (line 67)"); } return _r; }
+                case SoundCategory.WolfPup: { var _r = SoundSlider.WolfPup; if (RuleLog.IsOn()) { ModLog.Every("SoundLevels.ToSlider:68", 2.0, $"SoundLevels.ToSlider: returns {_r} (line 68)"); } return _r; }
+                case SoundCategory.ShieldGenerator: { var _r = SoundSlider.ShieldGenerator; if (RuleLog.IsOn()) { ModLog.Every("SoundLevels.ToSlider:69", 2.0, $"SoundLevels.ToSlider: returns {_r} (line 69)"); } return _r; }
+                case SoundCategory.ChickenLove: { var _r = SoundSlider.ChickenLove; if (RuleLog.IsOn()) { ModLog.Every("SoundLevels.ToSlider:70", 2.0, $"SoundLevels.ToSlider: returns {_r} (line 70)"); } return _r; }
+                case SoundCategory.Portal: { var _r = SoundSlider.Portal; if (RuleLog.IsOn()) { ModLog.Every("SoundLevels.ToSlider:71", 2.0, $"SoundLevels.ToSlider: returns {_r} (line 71)"); } return _r; }
+                default: { var _r = SoundSlider.Effects; if (RuleLog.IsOn()) { ModLog.Every("SoundLevels.ToSlider:72", 2.0, $"SoundLevels.ToSlider: returns {_r} (line 72)"); } return _r; }
+            }
+        }
+
+        /// <summary>
+        /// A null entry reads as 0 rather than throwing.
+        /// </summary>
+        private static float Read(ConfigEntry<float> entry)
+        {
+            return entry != null ? entry.Value : 0f;
+        }
+    }
+}

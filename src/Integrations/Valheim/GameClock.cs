@@ -1,0 +1,13 @@
+using FensaroCore.Core;
+using UnityEngine;
+
+namespace SuperSoundSliderThingPlus.Integrations.Valheim
+{
+    /// <summary>
+    /// FensaroCore's IClock over Unity time. Time.time stops while the game is paused.
+    /// </summary>
+    internal sealed class GameClock : IClock
+    {
+        public float Now => Time.time;
+    }
+}
