@@ -1,6 +1,8 @@
 using BepInEx.Configuration;
 using KydlCore.Common;
 using KydlCore.Core;
+using SuperSoundSliderThingPlus.Features.Example.Infrastructure;
+using SuperSoundSliderThingPlus.Features.Music.Infrastructure;
 using SuperSoundSliderThingPlus.Features.Sound.Infrastructure;
 using SuperSoundSliderThingPlus.Presentation.Hub.Registration;
 
@@ -39,6 +41,8 @@ namespace SuperSoundSliderThingPlus.Bootstrap
             bool hub = HubTabs.RegisterModPage(_config);
             // A failed Add is logged at Error, and install still goes on to Refresh.
             Add(new SoundFeature(Deps));
+            Add(new MusicFeature());
+            Add(new ExampleFeature(Deps));
 
             bool started = Refresh();
             ModLog.Verbose("ModInstaller: installed " + Features.Count.ToString()

@@ -1,5 +1,7 @@
 using BepInEx.Configuration;
 using KydlCore.Common;
+using SuperSoundSliderThingPlus.Features.Music.Domain;
+using SuperSoundSliderThingPlus.Features.Sound.Infrastructure;
 
 namespace SuperSoundSliderThingPlus.Configuration
 {
@@ -49,6 +51,24 @@ namespace SuperSoundSliderThingPlus.Configuration
         // Switches the detailed log lines on or off during play.
         public static ConfigEntry<bool> DebugLog;
 
+        // The names of the sounds that get a slider of their own (CustomSounds), comma separated.
+        public static ConfigEntry<string> CustomSoundNames;
+
+        // Writes each newly heard sound name to the sound list file and the log (SoundList).
+        public static ConfigEntry<bool> LogSounds;
+
+        // What a point-of-interest's music does to music that is already playing.
+        public static ConfigEntry<MusicOverlapMode> PoiOverlap;
+
+        // The groups, the custom sliders and POI music follow the master switch.
+        public static bool MenuSoundsOn { get { return On; } }
+        public static bool SpecialOn { get { return On; } }
+        public static bool CustomOn { get { return On; } }
+        public static bool PoiMusicOn { get { return On; } }
+
+        // The sound list collects only while the mod is on and LogSounds is set.
+        public static bool LogSoundsOn { get { return FeatureOn(LogSounds); } }
+
         // The one master switch, for code that runs without a GameObject: true unless
         // EnableAll is set to false.
         public static bool On
@@ -63,6 +83,14 @@ namespace SuperSoundSliderThingPlus.Configuration
         {
             // A null ownEnable means no own switch, so only the master switch decides.
             return On && (ownEnable == null || ownEnable.Value);
+        }
+
+        // Binds the settings, then the custom sound sliders that the name list holds.
+        public static bool Initialize(ConfigFile c)
+        {
+            bool bound = Bind(c);
+            CustomSounds.Initialize(c);
+            return bound;
         }
 
         public static bool Bind(ConfigFile c)
@@ -113,6 +141,14 @@ namespace SuperSoundSliderThingPlus.Configuration
 
             ChickenLoveMute = BindMute(c, "ChickenLoveMute", "Mute level in percent for the"
                 + " chicken love sound: 0 = full loudness, 100 = muted.");
+
+            CustomSoundNames = c.Bind<string>("General", "CustomSounds", "", "Sounds that get a"
+                + " mute slider of their own, comma separated (part of a sound's name is enough).");
+            LogSounds = c.Bind<bool>("General", "LogSounds", false, "Writes the name of each new"
+                + " sound heard to the sound list file and the log.");
+            PoiOverlap = c.Bind<MusicOverlapMode>("Music", "PoiOverlap", MusicOverlapMode.KeepPlaying,
+                "What a point of interest's music does to music already playing: KeepPlaying ="
+                + " it waits, Both = both play, ClosestWins = the closest point of interest plays.");
 
             ConfigTools.ApplyCommaFix(c, trash);
             ConfigTools.DropRemoved(c);
