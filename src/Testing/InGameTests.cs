@@ -26,7 +26,7 @@ internal static class InGameTests
     // config must be applied.
 
     private static string Startup_ConfigBound()
-        => ModSettings.EnableMod == null ? "FAIL: ModSettings.Bind did not run (EnableMod is null)" : ModSettings.On ? "PASS: EnableMod on" : "SKIP: EnableMod is off in the config";
+        => ModSettings.EnableAll == null ? "FAIL: ModSettings.Bind did not run (EnableAll is null)" : ModSettings.On ? "PASS: EnableAll on" : "SKIP: EnableAll is off in the config";
 
     private static string Startup_FeaturesInstalled()
     {
@@ -43,9 +43,9 @@ internal static class InGameTests
     private static string Startup_CoreLoaded()
     {
         // Looks the plugin up by its GUID key in BepInEx's table of loaded plugins.
-        bool loaded = Chainloader.PluginInfos.ContainsKey("com.velvemex.KydlCore");
+        bool loaded = Chainloader.PluginInfos.ContainsKey("com.kydldev.KydlCore");
         ModLog.Verbose("InGameTests: Startup_CoreLoaded " + loaded);
-        return loaded ? "PASS: com.velvemex.KydlCore is loaded" : "FAIL: com.velvemex.KydlCore is not loaded (this mod requires it)";
+        return loaded ? "PASS: com.kydldev.KydlCore is loaded" : "FAIL: com.kydldev.KydlCore is not loaded (this mod requires it)";
     }
 
     private static string Startup_SoundFactorsMatchTheConfig()

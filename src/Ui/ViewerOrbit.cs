@@ -14,7 +14,7 @@ namespace SuperSoundSliderThingPlus.Ui;
 /// been panned to. Kept apart from the camera itself, so the maths can be tested by
 /// printing numbers. Zoom is a factor over the distance that frames the whole model,
 /// not a distance, so it reads the same whatever the model's size.</summary>
-internal sealed class ViewerOrbit
+internal sealed partial class ViewerOrbit
 {
     /// <summary>A change this small in a setting is float rounding, not a move.</summary>
     private const float Tiny = 1e-6f;
@@ -171,9 +171,6 @@ internal sealed class ViewerOrbit
     public override string ToString()
         => "yaw " + F(Yaw) + " deg, pitch " + F(Pitch) + " deg, zoom x" + F(Zoom)
            + ", pan (" + F(PanX) + ", " + F(PanY) + ", " + F(PanZ) + ") view heights";
-
-    /// <summary>Different by more than a float's worth of rounding.</summary>
-    private static bool Differs(float a, float b) => Math.Abs(a - b) > Tiny;
 
     private void Log(string s)
     {

@@ -2,7 +2,7 @@ using SuperSoundSliderThingPlus.Core;
 using SuperSoundSliderThingPlus.Features.Sound.Domain;
 using SuperSoundSliderThingPlus.Features.Sound.Infrastructure;
 using HarmonyLib;
-using FensaroCore.Common;
+using KydlCore.Common;
 using UnityEngine;
 
 #pragma warning disable CS1591

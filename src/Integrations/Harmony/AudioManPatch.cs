@@ -1,5 +1,5 @@
 using HarmonyLib;
-using FensaroCore.Common;
+using KydlCore.Common;
 using SuperSoundSliderThingPlus.Core;
 using SuperSoundSliderThingPlus.Features.Sound.Infrastructure;
 

@@ -1,6 +1,6 @@
 using System.Runtime.CompilerServices;
 using HarmonyLib;
-using FensaroCore.Common;
+using KydlCore.Common;
 using SuperSoundSliderThingPlus.Core;
 using SuperSoundSliderThingPlus.Features.Sound.Domain;
 using SuperSoundSliderThingPlus.Features.Sound.Infrastructure;

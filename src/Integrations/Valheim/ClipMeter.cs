@@ -1,6 +1,6 @@
 using System.Collections.Generic;
-using FensaroCore.Common;
-using FensaroCore.Core;
+using KydlCore.Common;
+using KydlCore.Core;
 using SuperSoundSliderThingPlus.Features.Sound.Domain;
 using SuperSoundSliderThingPlus.Core;
 using UnityEngine;

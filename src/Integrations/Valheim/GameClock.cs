@@ -1,4 +1,4 @@
-using FensaroCore.Core;
+using KydlCore.Core;
 using UnityEngine;
 
 namespace SuperSoundSliderThingPlus.Integrations.Valheim

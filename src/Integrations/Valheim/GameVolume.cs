@@ -1,4 +1,4 @@
-using FensaroCore.Common;
+using KydlCore.Common;
 using SuperSoundSliderThingPlus.Core;
 using UnityEngine;
 

@@ -1,5 +1,5 @@
 using System.Collections.Generic;
-using FensaroCore.Common;
+using KydlCore.Common;
 using SuperSoundSliderThingPlus.Configuration;
 using SuperSoundSliderThingPlus.Core;
 using UnityEngine;

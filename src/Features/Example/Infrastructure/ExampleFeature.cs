@@ -89,21 +89,4 @@ namespace SuperSoundSliderThingPlus.Features.Example.Infrastructure
             Value = value;
         }
     }
-
-    /// <summary>
-    /// This instance owns this feature's data and always honours a change.
-    /// </summary>
-    internal sealed class LocalOwnership : IOwnership
-    {
-        /// <summary>
-        /// Because this is a constant true, IsOwner never lets the executor reject.
-        /// </summary>
-        private const bool IsLocal = true; // the local instance owns its data and always honours changes
-
-        public bool   IsOwner => IsLocal;
-        /// <summary>
-        /// A fixed owner id of 0.
-        /// </summary>
-        public long OwnerId => 0L;
-    }
 }
