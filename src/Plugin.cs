@@ -30,7 +30,7 @@ namespace SuperSoundSliderThingPlus
         private void OnDestroy()
         {
             if (ModInstaller.Current != null) ModInstaller.Current.Uninstall();
-            if (_harmony != null) _harmony.UnpatchSelf();
+            if (_harmony != null) _harmony.UnpatchAll(_harmony.Id);
         }
     }
 }

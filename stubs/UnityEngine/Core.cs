@@ -97,6 +97,13 @@ namespace UnityEngine
     public class MonoBehaviour : Behaviour
     {
         private bool _started;
+        private readonly List<System.Collections.IEnumerator> _routines = new List<System.Collections.IEnumerator>();
+
+        /// <summary>Steps the routine once now and once a frame after, until it ends.</summary>
+        public void StartCoroutine(System.Collections.IEnumerator routine)
+        {
+            if (routine.MoveNext()) _routines.Add(routine);
+        }
 
         private void Call(string method)
         {
@@ -112,6 +119,10 @@ namespace UnityEngine
             if (!isActiveAndEnabled) return;
             if (!_started) { _started = true; Call("Start"); }
             Call("Update");
+            foreach (System.Collections.IEnumerator r in _routines.ToList())
+            {
+                if (!r.MoveNext()) _routines.Remove(r);
+            }
         }
     }
 
@@ -131,6 +142,9 @@ namespace UnityEngine
         public Transform transform => (Transform)Components[0];
         public GameObject gameObject => this;
         public bool activeSelf => _active;
+        /// <summary>Stand-in: set by the host for prefabs, which belong to no scene.</summary>
+        public bool IsAsset { get; set; }
+        public Scene scene => new Scene(!IsAsset);
         public bool activeInHierarchy => _active && (transform.parent == null || transform.parent.gameObject.activeInHierarchy);
 
         public void SetActive(bool value) => _active = value;
@@ -178,9 +192,24 @@ namespace UnityEngine
     {
         public Vector3 position { get; set; }
         public Vector3 forward { get; set; } = new Vector3(0f, 0f, 1f);
+        public Quaternion rotation { get; set; }
         public Transform parent { get; private set; }
+        public Transform root => parent == null ? this : parent.root;
 
         public void SetParent(Transform p) => parent = p;
+    }
+
+    public struct Scene
+    {
+        private readonly bool _valid;
+        public Scene(bool valid) { _valid = valid; }
+        public bool IsValid() => _valid;
+    }
+
+    public class Rigidbody : Component
+    {
+        public Vector3 linearVelocity { get; set; }
+        public Vector3 position { get => transform.position; set => transform.position = value; }
     }
 
     public static class Resources
@@ -235,6 +264,7 @@ namespace UnityEngine
         public static Vector3 zero => new Vector3(0f, 0f, 0f);
         public static Vector3 up => new Vector3(0f, 1f, 0f);
         public static Vector3 right => new Vector3(1f, 0f, 0f);
+        public float sqrMagnitude => x * x + y * y + z * z;
         public float magnitude => (float)Math.Sqrt(x * x + y * y + z * z);
 
         public static float Distance(Vector3 a, Vector3 b) => (a - b).magnitude;
@@ -242,7 +272,9 @@ namespace UnityEngine
         public static Vector3 operator -(Vector3 a, Vector3 b) => new Vector3(a.x - b.x, a.y - b.y, a.z - b.z);
         public static Vector3 operator *(Vector3 a, float f) => new Vector3(a.x * f, a.y * f, a.z * f);
         public static Vector3 operator *(float f, Vector3 a) => a * f;
-        public override string ToString() => $"({x:F1}, {y:F1}, {z:F1})";
+        public static Vector3 operator -(Vector3 a) => new Vector3(-a.x, -a.y, -a.z);
+        public override string ToString() => ToString("F1");
+        public string ToString(string format) => "(" + x.ToString(format) + ", " + y.ToString(format) + ", " + z.ToString(format) + ")";
     }
 
     public struct Quaternion
@@ -256,6 +288,7 @@ namespace UnityEngine
         public static float Sin(float f) => (float)Math.Sin(f);
         public static float Cos(float f) => (float)Math.Cos(f);
         public static float Atan(float f) => (float)Math.Atan(f);
+        public static float Atan2(float y, float x) => (float)Math.Atan2(y, x);
         public static float Sqrt(float f) => (float)Math.Sqrt(f);
         public static float Abs(float f) => Math.Abs(f);
         public static float Min(float a, float b) => Math.Min(a, b);

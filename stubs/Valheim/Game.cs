@@ -134,6 +134,12 @@ public class ZSFX : MonoBehaviour
 
     private void Update() => CustomUpdate(Time.deltaTime);
 
+    public void Play()
+    {
+        AudioSource source = m_audioSource != null ? m_audioSource : GetComponent<AudioSource>();
+        if (source != null) source.Play();
+    }
+
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void CustomUpdate(float dt)
     {
@@ -283,7 +289,14 @@ public class Player : Humanoid
 
     public string GetPlayerName() => m_playerName;
 
+    public bool m_ghostMode;
+    public bool m_godMode;
+
     public void ToggleDebugFly() => m_debugFly = !m_debugFly;
+    public bool IsFlying() => m_debugFly;
+    public bool InGodMode() => m_godMode;
+    public bool InGhostMode() => m_ghostMode;
+    public void SetGhostMode(bool ghostmode) => m_ghostMode = ghostmode;
 }
 
 /// <summary>The world's prefabs by name, and the objects made from them.</summary>
@@ -320,3 +333,11 @@ public class ZoneSystem : MonoBehaviour
 
     public float GetGroundHeight(Vector3 p) => 0f;
 }
+
+/// <summary>Markers the test hooks look for on world objects.</summary>
+public class TeleportWorld : MonoBehaviour { }
+public class TreeBase : MonoBehaviour { }
+public class TreeLog : MonoBehaviour { }
+public class MineRock : MonoBehaviour { }
+public class MineRock5 : MonoBehaviour { }
+public class Pickable : MonoBehaviour { }

@@ -4,7 +4,7 @@ using UnityEngine;
 namespace SuperSoundSliderThingPlus.Integrations.Valheim
 {
     /// <summary>
-    /// FensaroCore's IClock over Unity time. Time.time stops while the game is paused.
+    /// KydlCore's IClock over Unity time. Time.time stops while the game is paused.
     /// </summary>
     internal sealed class GameClock : IClock
     {

@@ -28,7 +28,7 @@ namespace SuperSoundSliderThingPlus.Features.Sound.Infrastructure
     /// The sound feature of this mod. It keeps the master, music and effects sliders in step
     /// with the game's own volumes and applies the first-run defaults of the category sliders.
     /// </summary>
-    internal sealed class SoundFeature : IFeature
+    internal sealed partial class SoundFeature : IFeature
     {
         internal const string FeatureId = "sound";
 
@@ -124,41 +124,6 @@ namespace SuperSoundSliderThingPlus.Features.Sound.Infrastructure
         public bool IsEnabled()
         {
             return ModSettings.FeatureOn(null);
-        }
-
-        /// <summary>
-        /// _running is set first because Pull and Push return at once while it is false. Pull runs
-        /// after the handlers are subscribed, and _pulling keeps its writes from echoing back. The
-        /// first-run defaults come last. Returns true.
-        /// </summary>
-        public bool Start()
-        {
-            this._running = true;
-            ModSettings.MasterMute.SettingChanged += this.OnMasterChanged;
-            ModSettings.MusicMute.SettingChanged += this.OnMusicChanged;
-            ModSettings.EffectsMute.SettingChanged += this.OnEffectsChanged;
-            this.Pull();
-            GameVolume.Apply(true);
-            this.ApplyFirstRunDefaults();
-            ModLog.State("sound feature", "stopped", "started",
-                "patches act, master follows the game volume (the sliders are in the hub's config tabs, no own tab)");
-            return this._running;
-        }
-
-        /// <summary>
-        /// Unsubscribes the same handlers and calls Apply(false). A pending save stays in _saveAt,
-        /// because Tick returns while stopped, until a pass after a later Start.
-        /// </summary>
-        public bool Stop()
-        {
-            this._running = false;
-            ModSettings.MasterMute.SettingChanged -= this.OnMasterChanged;
-            ModSettings.MusicMute.SettingChanged -= this.OnMusicChanged;
-            ModSettings.EffectsMute.SettingChanged -= this.OnEffectsChanged;
-            GameVolume.Apply(false);
-            ModLog.State("sound feature", "started", "stopped",
-                "patches leave the sounds alone");
-            return !this._running;
         }
 
         /// <summary>
