@@ -11,6 +11,7 @@ namespace SuperSoundSliderThingPlus.Integrations.Harmony
     /// Drive the sound feature from AudioMan's own cycle: pull its state when AudioMan
     /// starts and tick it after every AudioMan update.
     /// </summary>
+    // Pulls the game's volumes when AudioMan starts, and ticks the sound feature on every AudioMan update.
     [HarmonyPatch]
     internal static class AudioManPatch
     {

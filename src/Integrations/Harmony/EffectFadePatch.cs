@@ -70,6 +70,7 @@ namespace SuperSoundSliderThingPlus.Integrations.Harmony
 
         private static Owner FindOwner(EffectFade fade)
         {
+            // GetComponentInParent also checks the EffectFade's own object.
             bool portal = fade.GetComponentInParent<TeleportWorld>() != null;
             if (portal)
             {

@@ -13,6 +13,7 @@ namespace SuperSoundSliderThingPlus.Integrations.Harmony
     /// Scale the shield generator hum by the ShieldGenerator slider after the game's
     /// UpdateShieldHum. The base volume is read once per hum source, the first time it is seen.
     /// </summary>
+    // Sets the shield hum to the volume it had when its source was first seen, times the ShieldGenerator factor.
     [HarmonyPatch(typeof(AudioMan), "UpdateShieldHum")]
     internal static class ShieldHumPatch
     {
@@ -20,6 +21,7 @@ namespace SuperSoundSliderThingPlus.Integrations.Harmony
         /// The tracked hum's base volume, the volume last applied and its clip name.
         /// True once a hum source is tracked.
         /// </summary>
+        // Read back the shield hum base volume and the applied volume.
         internal static bool TryGetLast(out float baseVolume, out float applied, out string clip)
         {
             if (RuleLog.IsOn())
@@ -41,6 +43,9 @@ namespace SuperSoundSliderThingPlus.Integrations.Harmony
 
         private static UnityEngine.AudioSource _tracked;
         private static float _baseVolume;
+        /// <summary>
+        /// -1 until the first shield hum update has applied a volume.
+        /// </summary>
         private static float _applied = -1f;
         private static string _clip = "none";
 
@@ -58,6 +63,8 @@ namespace SuperSoundSliderThingPlus.Integrations.Harmony
                 return;
             }
 
+            // The base is read only when the source changes. Reading it every call would pick up
+            // the volume set last time and apply the factor again each frame.
             if (___m_shieldHumSource != _tracked)
             {
                 _tracked = ___m_shieldHumSource;

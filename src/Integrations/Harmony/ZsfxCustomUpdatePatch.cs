@@ -22,6 +22,8 @@ using UnityEngine;
 namespace SuperSoundSliderThingPlus.Integrations.Harmony;
 
 /// <summary>Scales every ZSFX the moment Valheim applies its own volume logic to it.</summary>
+// ZSFX.CustomUpdate runs every frame for every ZSFX sound, so scaling its AudioSource here covers each of them by category.
+// The category is found once per ZSFX and kept in a weak table.
 [HarmonyPatch(typeof(ZSFX), "CustomUpdate")]
 internal static class ZsfxCustomUpdatePatch
 {
@@ -41,8 +43,11 @@ internal static class ZsfxCustomUpdatePatch
 
         // GetValue calls Classify only on the first sight of an instance; afterwards the same
         // entry comes back, and it lives only as long as the ZSFX key does.
+        // Classify runs only the first time a ZSFX is seen. The weak table lets an entry go
+        // with its ZSFX.
         SoundEntry entry = Entries.GetValue(__instance, Classify);
         //  The volume Valheim set this frame: the base for our factor.
+        // Raw is the volume as it stands before this frame's gain.
         entry.Raw = ___m_audioSource.volume;
         // Rename must run before CustomFactorOf, so that a renamed entry's reset CustomVersion
         // makes the slider lookup use the new name.
@@ -51,6 +56,7 @@ internal static class ZsfxCustomUpdatePatch
         // LastScale is the previous pass's combined factor, so this estimates what is actually
         // heard: raw 0.8 with a last factor of 0.5 reports 0.4. On an entry's first pass LastScale
         // is 1, so the raw volume is reported.
+        // The equalizer observes the volume with the last applied gain multiplied in.
         LoudnessEqualizer.Observe(___m_audioSource, ___m_audioSource.volume * entry.LastScale);
 
         // Only sounds that are playing get listed, once per name; Rename clears Listed, so a new
@@ -72,6 +78,8 @@ internal static class ZsfxCustomUpdatePatch
         if (!FloatCompare.Same(factor, 1f))
             ___m_audioSource.volume *= factor;
         // When the factor was 1, Scaled equals Raw.
+        // Scaled is read after the multiply, so Raw and Scaled show the gain applied this
+        // frame.
         entry.Scaled = ___m_audioSource.volume;
     }
 
@@ -128,9 +136,11 @@ internal static class ZsfxCustomUpdatePatch
     /// Uses TryGetValue rather than GetValue, so it never creates an entry. An instance not seen
     /// yet yields false with Effects and zero volumes.
     /// </summary>
+    // Read back the category and the volume pair of the last scaled sound.
     internal static bool TryGetLast(ZSFX sfx, out SoundCategory category, out float raw, out float scaled)
     {
         if (RuleLog.IsOn()) ModLog.Verbose($"SoundEntry.TryGetLast(sfx={sfx})");
+        // A sound with no entry reports Effects and zero volumes, and returns false.
         category = SoundCategory.Effects;
         raw = scaled = 0f;
         if (sfx == null || !Entries.TryGetValue(sfx, out SoundEntry entry)) { if (RuleLog.IsOn()) ModLog.Verbose($"SoundEntry.TryGetLast: returns false (line 81) - inputs (sfx={sfx})"); return false; }
@@ -175,6 +185,7 @@ internal static class ZsfxCustomUpdatePatch
     /// Stored once, so each GetValue call reuses the same delegate instead of converting the method
     /// group anew.
     /// </summary>
+    // Runs once per ZSFX, on the first CustomUpdate: the sound's own name and its owner (SoundOwner) decide the category, and a new sound is recorded.
     private static readonly ConditionalWeakTable<ZSFX, SoundEntry>.CreateValueCallback Classify = ClassifyNew;
 
     /// <summary>
@@ -201,6 +212,7 @@ internal static class ZsfxCustomUpdatePatch
         internal string ObjectName = string.Empty;    //  the prefab that raised the sound
         internal string RootName = string.Empty;
         internal string ClipName = string.Empty;    //  the clip's own name
+        // The last gain applied on top of the game's volume; 1.0 by default.
         internal float LastScale = 1f;        //  the combined factor of the last pass
     }
 }

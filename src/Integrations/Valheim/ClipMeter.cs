@@ -12,15 +12,29 @@ namespace SuperSoundSliderThingPlus.Integrations.Valheim
     ///
     /// AudioClip.GetData needs a Read/Write flagged clip, so the numbers come from
     /// AudioSource.GetOutputData instead, divided by the volume the clip was played at.
+    /// Loudness equalisation is measured: a clip's own output is read while it is
+    /// actually playing, and all later sources of that clip reuse the estimate.
+    /// Each reading is divided by the level it was played at, and a block taken
+    /// near silence is skipped, since it would corrupt the estimate for good.
     /// </summary>
     internal static class ClipMeter
     {
+        /// <summary>
+        /// Below any real RMS, so it cannot be taken for a measurement.
+        /// </summary>
         internal const float Unknown = -1f;
+        /// <summary>
+        /// Once this many clips are tracked, new clips get no estimate and RmsOf reports Unknown
+        /// for them.
+        /// </summary>
         internal const int MaxClips = 4000;
         internal const int BlockSize = 1024;
 
         private static readonly Dictionary<int, LoudnessEstimate> Estimates
             = new Dictionary<int, LoudnessEstimate>();
+        /// <summary>
+        /// One buffer shared by every call, so calls must not overlap.
+        /// </summary>
         private static readonly float[] Block = new float[BlockSize];
 
         internal static int Count => Estimates.Count;
@@ -28,6 +42,10 @@ namespace SuperSoundSliderThingPlus.Integrations.Valheim
         /// <summary>
         /// Feed the source's current output into its clip's estimate: true when the
         /// estimate is ready after this block.
+        /// Folds one block of a source's own audio into its clip's estimate.
+        /// playedVolume is the level the source is playing at, 0..1: silence there
+        /// is no signal, and dividing by it would be worse than skipping the block.
+        /// returns whether a block was taken.
         /// </summary>
         internal static bool Observe(AudioSource source, float playedVolume)
         {
@@ -64,6 +82,7 @@ namespace SuperSoundSliderThingPlus.Integrations.Valheim
         }
 
         /// <summary>The learned RMS of a clip, or Unknown while it is not settled.</summary>
+        /// <remarks>The clip's measured RMS, or Unknown while it has not been sampled.</remarks>
         internal static float RmsOf(AudioClip clip)
         {
             if (RuleLog.IsOn())
@@ -110,6 +129,7 @@ namespace SuperSoundSliderThingPlus.Integrations.Valheim
                 ModLog.Every("ClipMeter.EstimateFor", 2d, $"ClipMeter.EstimateFor(clip={clip}, create={create})");
             }
 
+            // Keyed by clip instance, so every source of the same clip shares one estimate.
             int id = clip.GetInstanceID();
             if (Estimates.TryGetValue(id, out LoudnessEstimate existing))
             {

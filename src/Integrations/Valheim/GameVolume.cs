@@ -9,6 +9,8 @@ namespace SuperSoundSliderThingPlus.Integrations.Valheim
     /// <summary>
     /// The game's stored volume preferences: reads them, writes them, and applies the
     /// effective values to AudioMan and MusicMan.
+    /// Reads and writes the game's own stored volume levels and puts the
+    /// effects and music mixers where those levels say.
     /// </summary>
     internal static class GameVolume
     {
@@ -23,10 +25,13 @@ namespace SuperSoundSliderThingPlus.Integrations.Valheim
 
         /// <summary>
         /// Store a volume, clamped to 0..1, and apply the effective values to the game at once.
+        /// Writes a game-owned level through the same store the game's own settings
+        /// use, then puts the mixer where it belongs.
         /// </summary>
         internal static bool Write(string key, float volume)
         {
             float clamped = Mathf.Clamp01(volume);
+            // Stored but not flushed to disk until Save.
             PlatformPrefs.SetFloat(key, clamped);
             Apply(modOwnsSfx: true);
             ModLog.Verbose("GameVolume: " + key + " set to " + clamped.ToString("F3")
@@ -37,6 +42,9 @@ namespace SuperSoundSliderThingPlus.Integrations.Valheim
         /// <summary>
         /// Apply the effective values: the master volume to SetSFXVolume when the mod owns the
         /// SFX level, else master × the SFX preference; master × the music preference to the music.
+        /// Puts both mixer levels where they belong. With modOwnsSfx the effects
+        /// mixer follows the master level alone; otherwise it also takes the
+        /// game's effects level.
         /// </summary>
         internal static void Apply(bool modOwnsSfx)
         {
@@ -54,6 +62,8 @@ namespace SuperSoundSliderThingPlus.Integrations.Valheim
         /// <summary>
         /// Set the game's SFX volume back to the master volume when something else moved it.
         /// True when it had to set again.
+        /// Puts the mixer back when the effects level has drifted from the master
+        /// level; returns whether it had to.
         /// </summary>
         internal static bool Reassert()
         {
@@ -63,6 +73,8 @@ namespace SuperSoundSliderThingPlus.Integrations.Valheim
                     $"GameVolume.Reassert: game sfx volume={AudioMan.GetSFXVolume():0.###}, master={Master():0.###}");
             }
 
+            // Compared against the master level alone, the mod-owned state Apply(true) sets; drift
+            // under 0.001 is left alone.
             if (Mathf.Abs(AudioMan.GetSFXVolume() - Master()) < 0.001f)
             {
                 if (RuleLog.IsOn())
@@ -104,6 +116,7 @@ namespace SuperSoundSliderThingPlus.Integrations.Valheim
         }
 
         /// <summary>The game's effective SFX volume.</summary>
+        /// <remarks>What the effects mixer is actually at.</remarks>
         internal static float Sfx() => AudioMan.GetSFXVolume();
     }
 }

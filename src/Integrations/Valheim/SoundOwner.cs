@@ -10,6 +10,8 @@ namespace SuperSoundSliderThingPlus.Integrations.Valheim
     /// Work out which game object owns a sound: the name of the root object the ZSFX sits
     /// under, followed by the nearest character within the attribution radius, if any.
     /// </summary>
+    // Finds the character a sound belongs to, by position, against the live character set.
+    // The name is the sound's root object name, followed by the nearest character's name when one is within OwnerRadius.
     internal static class SoundOwner
     {
         /// <summary>
@@ -18,6 +20,8 @@ namespace SuperSoundSliderThingPlus.Integrations.Valheim
         /// </summary>
         internal static string NameFor(ZSFX sfx)
         {
+            // Unity gives a root-level object itself as its root, so the sound's own name stands
+            // in only when there is no root.
             Transform root = sfx.transform.root;
             string holder = root != null ? root.gameObject.name : sfx.gameObject.name;
 
@@ -40,6 +44,7 @@ namespace SuperSoundSliderThingPlus.Integrations.Valheim
         /// The character closest to a point within the attribution radius, null when
         /// none is that close.
         /// </summary>
+        // The nearest character within OwnerRadius, or none; the distance is -1 when there is none.
         private static Character Nearest(Vector3 position, out float distance)
         {
             if (RuleLog.IsOn())

@@ -8,6 +8,10 @@ using SuperSoundSliderThingPlus.Features.Sound.Domain;
 
 namespace SuperSoundSliderThingPlus.Features.Sound.Application
 {
+    /// <summary>
+    /// Carries a slider and a raw request. SetMuteHandler clamps Requested before any of it reaches
+    /// the game.
+    /// </summary>
     internal sealed class SetMuteCommand : ICommand<float>
     {
         internal SoundSlider Slider { get; }

@@ -7,6 +7,10 @@ namespace SuperSoundSliderThingPlus.Features.Sound.Domain
 {
     // A running loudness estimate for one track: the root of the mean power of the
     // block RMS values folded in, up to MaxBlocks blocks. Constant work per block.
+    // Root mean square of a clip, built up from blocks of it. A single block's RMS is how
+    // loud one part of the sound is, not whether the clip is loud as a whole, so the mod
+    // takes the square root of the mean of the block powers.
+    //
     internal sealed class LoudnessEstimate
     {
         internal const int MaxBlocks = 40;
@@ -22,6 +26,7 @@ namespace SuperSoundSliderThingPlus.Features.Sound.Domain
         internal int Blocks { get { return _blocks; } }
 
         // Enough blocks for the estimate to be trusted.
+        // Too few blocks and the estimate covers only a part of the clip: keep asking.
         internal bool IsReady { get { return _blocks >= MinBlocks; } }
 
         // Whether the cap is not reached yet.
@@ -37,6 +42,8 @@ namespace SuperSoundSliderThingPlus.Features.Sound.Domain
 
         // Folds one block's RMS into the estimate. NaN, infinity, anything below
         // silence, and any block after the cap are ignored. Whether it was folded.
+        // Adds one block's RMS. Nothing to use (silent, NaN) is ignored - an empty clip
+        // must never poison the estimate. True when the block was used.
         internal bool Add(float blockRms)
         {
             if (SuperSoundSliderThingPlus.Core.RuleLog.IsOn())

@@ -12,6 +12,13 @@ namespace SuperSoundSliderThingPlus.Features.Sound.Domain
     // Measuring a block of samples and turning the measurement into the gain that
     // brings a track to the wanted level. Pure arithmetic over values the caller
     // already holds.
+    // Judging how loud a clip is and what compensating gain to give it: measure the
+    // actual level of every clip and scale each toward one common target, capped at a
+    // gain range.
+    //
+    // No UnityEngine here: both functions take and return plain floats. Counts of 0 or
+    // below, counts past the array, NaNs - tests throw all of it at them.
+    //
     internal static class LoudnessRules
     {
         internal const string NotMeasurable = "no usable measurement";
@@ -20,10 +27,14 @@ namespace SuperSoundSliderThingPlus.Features.Sound.Domain
         internal const string Exact = "exact";
 
         // Below this a level counts as silence.
+        // Anything quieter than this counts as silence.
         internal const float SilenceBelow = 0.0001f;
 
         // The RMS of the first `count` samples, summed in double. A missing buffer, a
         // count outside it, or a result that is not a number is not measurable.
+        // Root mean square of the first count samples. count 0, a negative count, a count
+        // longer than the array and a NaN/infinity sum all come back rejected - "the game
+        // gave nothing to measure" reads the same as "the game gave silence" to the caller.
         internal static OperationResponse<float> Rms(float[] samples, int count)
         {
             if (RuleLog.IsOn())
@@ -41,6 +52,7 @@ namespace SuperSoundSliderThingPlus.Features.Sound.Domain
                 return notMeasurable;
             }
             double sum = 0.0;
+            // Only the first count samples are read. The rest of the array is ignored.
             for (int i = 0; i < count; i++)
             {
                 // Squares are taken and summed in double, so rounding does not build up over a
@@ -73,6 +85,9 @@ namespace SuperSoundSliderThingPlus.Features.Sound.Domain
         // The gain that brings the measured level to the target, kept within
         // minGain and maxGain. Invalid limits are rejected; a measurement that is not
         // a number or below silence gives unity gain.
+        // Compensating gain: lift or cut a clip toward targetRms, capped at
+        // [minGain, maxGain]. Silence measures 1.0, with the reason NotMeasurable.
+        // A bad limit or target is rejected.
         internal static OperationResponse<float> Gain(float measuredRms, float targetRms, float minGain, float maxGain)
         {
             if (RuleLog.IsOn())

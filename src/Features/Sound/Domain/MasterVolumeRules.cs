@@ -22,6 +22,9 @@ namespace SuperSoundSliderThingPlus.Features.Sound.Domain
     ///   - <see cref="InRange"/>. A value arrived, and it was on it.
     ///   - "not a number". It was not a number at all, and nothing was done at all.
     /// </summary>
+    // The game's own master volume and the mod's one mute level are two numbers for the
+    // same knob; these convert between them.
+    //
     internal static class MasterVolumeRules
     {
         /// <summary>
@@ -38,6 +41,7 @@ namespace SuperSoundSliderThingPlus.Features.Sound.Domain
         /// Example: volume 0.25 gives (1 - 0.25) * 100 = 75.0 with "in range", and volume 1.4 is
         /// held at 1 and gives 0 with "clamped into range".
         /// </summary>
+        // 0.0 (off to the player) .. 1.0 (full) <-> 0 .. 100 percent muted.
         internal static OperationResponse<float> MuteFromVolume(float volume)
         {
             if (RuleLog.IsOn())

@@ -15,11 +15,16 @@ namespace SuperSoundSliderThingPlus.Features.Sound.Domain
     /// game's own sound names are read, so renaming a clip in a game update touches this file
     /// and no other. Pure.
     /// </summary>
+    // Maps a sound to a sound category. A static class with no UnityEngine, so the tests
+    // use it directly. The caller passes two strings: the clip and the name of the game
+    // object it is playing on.
+    //
     internal static class SoundClassifier
     {
         /// <summary>
         /// Word lists, String[] rather than List&lt;T&gt;: these are read on every sound request.
         /// </summary>
+        // Weather thunder prefabs: these are matched by their whole name.
         private static readonly string[] WeatherPrefabs =
         {
             "sfx_thunder",
@@ -32,6 +37,8 @@ namespace SuperSoundSliderThingPlus.Features.Sound.Domain
         /// These are matched as substrings rather than whole words, and only for names that begin
         /// "amb_".
         /// </summary>
+        // Ambient clips that only ever sound in weather: rain, thunder, blizzard wind, and
+        // the windbreeze/oneshots_wind family of gust clips.
         private static readonly string[] WeatherClipWords =
         {
             "rain",
@@ -59,6 +66,8 @@ namespace SuperSoundSliderThingPlus.Features.Sound.Domain
         /// Example: "chicken_adult" splits into "chicken" and "adult", and "hen-love" splits into
         /// "hen" and "love".
         /// </summary>
+        // Separates owner names into their parts: an instance is "wolf_cub(Clone)".
+        // A chicken is "hen_Clone" or "chicken_Clone".
         private static readonly char[] OwnerSeparators = { '_', '(', ')', ' ', '-', '.' };
 
         /// <summary>
@@ -74,6 +83,8 @@ namespace SuperSoundSliderThingPlus.Features.Sound.Domain
             var sound = Normalise(soundName);
             var owner = Normalise(ownerName);
 
+            // The first match wins. Shield generator and portal are checked on both clip and owner
+            // before the owner-only wolf pup rule, so they win over it.
             if (sound.Contains(ShieldGeneratorWord) || owner.Contains(ShieldGeneratorWord))
             {
                 if (RuleLog.IsOn())
@@ -128,6 +139,7 @@ namespace SuperSoundSliderThingPlus.Features.Sound.Domain
             {
                 RuleLog.Verbose($"SoundClassifier.Classify: returns {SoundCategory.Effects} (line 30)");
             }
+            // Null, empty and unknown names all land here.
             return SoundCategory.Effects;
         }
 
@@ -135,6 +147,9 @@ namespace SuperSoundSliderThingPlus.Features.Sound.Domain
         /// A love sound played by a chicken. Matched on the owner, so every chicken sound is
         /// caught with one rule and the list of sounds never has to grow.
         /// </summary>
+        // Chicken love is too short a string to search for inside a whole name: it would
+        // also match any other sound that mentions love. Match whole tokens of a chicken's
+        // name instead.
         private static bool IsChickenLove(string sound, string owner)
             => sound.Contains(LoveWord) && IsChickenOwner(owner);
 

@@ -15,6 +15,9 @@ namespace SuperSoundSliderThingPlus.Features.Sound.Domain
     /// Every value is a Mute percentage: 0 is full volume, 100 is silence. These functions
     /// only decide the numbers.
     /// </summary>
+    // Turning the mute sliders into volume. A mute of 0 is full volume, a mute of 100 is
+    // silence, so the factor is the product of what is left of each.
+    //
     internal static class SoundMixRules
     {
         /// <summary>
@@ -54,6 +57,8 @@ namespace SuperSoundSliderThingPlus.Features.Sound.Domain
 
             // If either mute is not a number, the whole call is rejected and no partial gain is
             // computed.
+            // Any NaN or infinity rejects the whole factor. Finite values out of range are clamped
+            // and succeed, flagged Clamped.
             if (!IsNumber(masterMute) || !IsNumber(categoryMute))
             {
                 var rejected = OperationResponse<float>.Rejected(NotANumber);
@@ -84,6 +89,7 @@ namespace SuperSoundSliderThingPlus.Features.Sound.Domain
         /// A new Mute for a slider, before anything has been written. A value is validated here
         /// once, as a command moves through, rather than being checked again by every store it
         /// passes through.
+        /// Clamps one requested mute into 0..100. NaN or infinity is rejected.
         /// </summary>
         internal static OperationResponse<float> Level(float requested)
         {

@@ -13,6 +13,9 @@ namespace SuperSoundSliderThingPlus.Features.Sound.Execution
     // Applies one slider, and only while this plugin is still the owner of
     // it. When another plugin takes a slider over, this one stops applying
     // and says so in its result - it never takes the slider back.
+    // Puts a mute level onto a game slider, behind the owner check (PROJECT_RULES 4:
+    // owner-authoritative).
+    //
     internal sealed class MuteExecutor
     {
         internal const string NotOwner = "not the owner";
@@ -42,6 +45,10 @@ namespace SuperSoundSliderThingPlus.Features.Sound.Execution
             _apply = apply;
         }
 
+        /// <summary>
+        /// When not the owner, this rejects and _apply is never called. level goes through
+        /// unclamped, so SetMuteHandler clamps it first.
+        /// </summary>
         internal OperationResponse<float> Apply(SoundSlider slider, float level)
         {
             if (RuleLog.IsOn())

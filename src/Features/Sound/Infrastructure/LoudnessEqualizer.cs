@@ -19,9 +19,11 @@ namespace SuperSoundSliderThingPlus.Features.Sound.Infrastructure;
 /// The bridge between the ClipMeter (measures) and the patch (applies): turns a clip's
 /// loudness into the gain the volume chain multiplies in, behind the single Equalize Loudness gate.
 /// </summary>
+// The one gate between the meter, the rules, and the audio source. Off by default: while the setting is off, clips are not metered and every gain is 1.0.
 internal static class LoudnessEqualizer
 {
     /// <summary>The feature runs and its .cfg option is on this pass.</summary>
+    // The setting AND a feature that is running.
     internal static bool Active()
     {
         if (RuleLog.IsOn()) ModLog.Every("LoudnessEqualizer.Active", 2.0, $"LoudnessEqualizer.Active: feature={SoundFeature.Instance != null}, running={SoundFeature.Instance != null && SoundFeature.Instance.Running}, setting={ModSettings.EqualizeLoudness != null && ModSettings.EqualizeLoudness.Value}");
@@ -34,6 +36,7 @@ internal static class LoudnessEqualizer
     /// The equalization gain for the clip its AudioSource is playing: 1 when the equalizer is off,
     /// the source is not measurable, or the gain is rejected.
     /// </summary>
+    // The linear gain now for this clip - 1.0 when off, unmeasured, or rejected; otherwise the clamped correction toward the target.
     internal static float GainFor(AudioClip clip)
     {
         if (!Active()) { if (RuleLog.IsOn()) ModLog.Every("LoudnessEqualizer.GainFor:29", 2.0, $"LoudnessEqualizer.GainFor: returns 1f (line 29) - inputs (clip={clip})"); return 1f; }
@@ -55,9 +58,12 @@ internal static class LoudnessEqualizer
     }
 
     /// <summary>Forwards the patch's postfix volume reading to the measurer.</summary>
+    // Hands what was played to the meter, only while the equalizer is active.
     internal static bool Observe(AudioSource source, float playedVolume)
     {
         // The && short-circuits, so the meter gets no readings while the equalizer is off.
+        // The && short-circuits, so the meter never sees a source while the equalizer is
+        // inactive.
         return Active() && ClipMeter.Observe(source, playedVolume);
     }
 }

@@ -35,17 +35,20 @@ namespace SuperSoundSliderThingPlus.Features.Sound.Infrastructure
         /// <summary>
         /// The first-run mute, in percent.
         /// </summary>
+        // First run only (see the class comment).
         internal const float FirstRunMute = 50f;
 
         /// <summary>
         /// Minimum gap between two Tick passes, in Time.unscaledTime seconds, so the sync keeps
         /// running while the game's time scale is zero.
         /// </summary>
+        // How often the game's volume is re-read for pushed changes.
         internal const float TickSeconds = 0.5f;
         /// <summary>
         /// How long after the latest Push the game's volumes are saved. Each Push moves the
         /// deadline, so a run of quick changes ends in one save.
         /// </summary>
+        // The save waits this long after the last push, so a dragged slider costs the disk one write.
         internal const float SaveDelaySeconds = 1.5f;
 
         /// <summary>
@@ -65,6 +68,7 @@ namespace SuperSoundSliderThingPlus.Features.Sound.Infrastructure
         /// Sliders mirrored to game volume keys through KeyOf. Only these three get SettingChanged
         /// handlers in Start.
         /// </summary>
+        // The game-owned sliders, pulled into this mod. The category sliders are ours alone.
         private static readonly SoundSlider[] Synced =
         {
             SoundSlider.Master,
@@ -91,6 +95,7 @@ namespace SuperSoundSliderThingPlus.Features.Sound.Infrastructure
                 new SetMuteHandler(executor, deps.Trace));
             // SoundLevels treats a null Instance as "leave the sound alone", so until this line
             // runs every factor it returns is 1.
+            // Set last. The patches reach the feature only through Instance.
             Instance = this;
         }
 
@@ -101,10 +106,13 @@ namespace SuperSoundSliderThingPlus.Features.Sound.Infrastructure
             get { return this._running; }
         }
 
+        // Whether the feature is running - the patches scale only while this is true.
         private bool _running;
         /// <summary>
         /// True only while PullOne's command runs. Push returns at once while it is set.
         /// </summary>
+        // Set while the feature PULLS from the game, so the settings change that pull
+        // causes is not pushed straight back at it.
         private bool _pulling;
         /// <summary>
         /// Unscaled time before which Tick does nothing.
@@ -114,6 +122,7 @@ namespace SuperSoundSliderThingPlus.Features.Sound.Infrastructure
         /// -1 means no save is pending. Otherwise it holds the unscaled time at or after which Tick
         /// saves the game volumes.
         /// </summary>
+        // -1 when no save is pending.
         private float _saveAt = -1f;
 
         public string Id
@@ -132,6 +141,7 @@ namespace SuperSoundSliderThingPlus.Features.Sound.Infrastructure
         /// Master is rejected while Music and Effects update; the result is false, but both updates
         /// still happen.
         /// </summary>
+        // Reads the game's own master, music and effects volumes into the sliders, while the feature runs.
         internal bool Pull()
         {
             if (RuleLog.IsOn()) { ModLog.Every("SoundFeature.Pull", 2.0, $"SoundFeature.Pull: running={this._running}, game sfx volume={GameVolume.Sfx():0.###}"); }
@@ -185,6 +195,8 @@ namespace SuperSoundSliderThingPlus.Features.Sound.Infrastructure
         /// Each pass pulls first, then lets GameVolume.Reassert set back a game volume the game
         /// re-applied (true means it did), then retries the first-run defaults and runs a due save.
         /// </summary>
+        // Every TickSeconds: pull the game's volumes, set back a re-applied effects volume, apply the first-run
+        // defaults if still pending, and save once a pending save is due.
         internal void Tick()
         {
             if (!this._running || Time.unscaledTime < this._nextTick) { if (RuleLog.IsOn()) { ModLog.Every("SoundFeature.Tick:106", 2.0, $"SoundFeature.Tick: returns (line 106) - when !_running || Time.unscaledTime < _nextTick: _running={this._running}, Time.unscaledTime={Time.unscaledTime}, _nextTick={this._nextTick}"); } return; }
@@ -235,6 +247,7 @@ namespace SuperSoundSliderThingPlus.Features.Sound.Infrastructure
         /// rejects the mute. It is also skipped when the game's current volume already maps to the
         /// same mute under SameMute, so an unchanged value causes no write and no save.
         /// </summary>
+        // Writes a slider's value into the game's volume when they differ, and schedules a save.
         private void Push(SoundSlider slider)
         {
             if (!this._running || this._pulling || !ModSettings.MenuSoundsOn) { if (RuleLog.IsOn()) { ModLog.Verbose($"SoundFeature.Push: returns (line 127) - inputs (slider={slider})"); } return; }
@@ -261,6 +274,7 @@ namespace SuperSoundSliderThingPlus.Features.Sound.Infrastructure
         /// Maps a slider to its game volume key. Any slider other than Effects and Music falls to
         /// MasterVolume, so a category slider would also read and write MasterVolume.
         /// </summary>
+        // The game's own volume keys.
         private static string KeyOf(SoundSlider slider)
         {
             if (RuleLog.IsOn()) { ModLog.Every("SoundFeature.KeyOf", 2.0, $"SoundFeature.KeyOf(slider={slider})"); }
@@ -274,6 +288,7 @@ namespace SuperSoundSliderThingPlus.Features.Sound.Infrastructure
         /// DefaultsApplied without looking at the replies. After that, calls from Start and Tick
         /// return at once. The categories are not in Synced, so these writes never reach Push.
         /// </summary>
+        // 50 for the five category sliders, once.
         private void ApplyFirstRunDefaults()
         {
             if (ModSettings.DefaultsApplied.Value) { if (RuleLog.IsOn()) { ModLog.Every("SoundFeature.ApplyFirstRunDefaults:151", 2.0, $"SoundFeature.ApplyFirstRunDefaults: returns (line 151) - when ModSettings.DefaultsApplied.Value: ModSettings.DefaultsApplied.Value={ModSettings.DefaultsApplied.Value}"); } return; }
@@ -293,6 +308,8 @@ namespace SuperSoundSliderThingPlus.Features.Sound.Infrastructure
         /// Write step given to MuteExecutor in the constructor. It logs the old and new level and
         /// sets the entry. For Master, Music and Effects, a changed Value raises SettingChanged,
         /// which leads to Push.
+        /// Writing Value raises the entry's SettingChanged. For Master, Music and Effects that
+        /// leads to a push into the game's volume.
         /// </summary>
         private static void SetMute(SoundSlider slider, float level)
         {

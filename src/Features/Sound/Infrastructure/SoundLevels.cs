@@ -19,12 +19,16 @@ namespace SuperSoundSliderThingPlus.Features.Sound.Infrastructure
     /// <summary>
     /// The mute of each slider, in one place. Read straight out of the configuration.
     /// </summary>
+    // Reads the settings and answers with a scale factor - the one place the patches meet the mix.
     internal static class SoundLevels
     {
         /// <summary>
         /// How much a category's sound is scaled down. One when the mixer is not running, so
         /// nothing here ever touches the game's own sound.
         /// </summary>
+        // The factor handed to the patches. 1.0 means the game's mix is left untouched.
+        // A feature that is not running, a missing setting, or a rejected factor is
+        // neutral, not silence: a mod that fails must not mute the game.
         internal static float Factor(SoundCategory category)
         {
             // Each of three checks falls back to 1: no running feature, MasterMute not yet bound,
@@ -41,6 +45,7 @@ namespace SuperSoundSliderThingPlus.Features.Sound.Infrastructure
             // failing.
             OperationResponse<float> factor =
                 SoundMixRules.Factor(0f, MuteOf(category));
+            // A rejected factor is logged on every call and the sound keeps its volume.
             if (!factor.IsSuccess)
             {
                 ModLog.Warn("SoundLevels: " + category.ToString()
@@ -56,6 +61,7 @@ namespace SuperSoundSliderThingPlus.Features.Sound.Infrastructure
         /// volume. 1 while the feature is missing or not running, so nothing here ever touches
         /// the game's own sound.
         /// </summary>
+        // The extra scale for a source with no mixer group: the square root of the game's master volume, or 1.0 while the feature is not running.
         internal static float UngroupedMasterFactor()
         {
             if (RuleLog.IsOn()) { ModLog.Every("SoundLevels.UngroupedMasterFactor", 2.0, $"SoundLevels.UngroupedMasterFactor: feature={SoundFeature.Instance != null}, running={SoundFeature.Instance != null && SoundFeature.Instance.Running}"); }
@@ -71,8 +77,10 @@ namespace SuperSoundSliderThingPlus.Features.Sound.Infrastructure
         /// Category overload. It maps through ToSlider, so an unlisted category reads the Effects
         /// entry.
         /// </summary>
+        // The setting value for a category, through its slider.
         internal static float MuteOf(SoundCategory category)
         {
+            // A category with no slider of its own reads the Effects setting.
             return Read(EntryOf(ToSlider(category)));
         }
 
@@ -80,6 +88,7 @@ namespace SuperSoundSliderThingPlus.Features.Sound.Infrastructure
         /// Maps a slider to its configuration entry. Effects and any value not listed get
         /// EffectsMute. Callers reading a level go through Read, which accepts a null entry.
         /// </summary>
+        // The mute ENTRY for a slider, for callers that need the setting surface rather than a factor.
         internal static ConfigEntry<float> EntryOf(SoundSlider slider)
         {
             if (RuleLog.IsOn()) { ModLog.Every("SoundLevels.EntryOf", 2.0, $"SoundLevels.EntryOf(slider={slider})"); }
@@ -100,6 +109,7 @@ namespace SuperSoundSliderThingPlus.Features.Sound.Infrastructure
         /// Slider overload, used by SoundFeature to compare the synced sliders with the game and to
         /// push them.
         /// </summary>
+        // The setting value for a slider.
         internal static float MuteOf(SoundSlider slider)
         {
             return Read(EntryOf(slider));
@@ -109,6 +119,7 @@ namespace SuperSoundSliderThingPlus.Features.Sound.Infrastructure
         /// Each listed category maps to the slider of the same name. Any other category falls to
         /// Effects and is therefore scaled by the effects slider.
         /// </summary>
+        // The slider that holds a category's setting; anything else falls to Effects.
         private static SoundSlider ToSlider(SoundCategory category)
         {
             if (RuleLog.IsOn()) { ModLog.Every("SoundLevels.ToSlider", 2.0, $"SoundLevels.ToSlider(category={category})"); }
@@ -126,6 +137,7 @@ namespace SuperSoundSliderThingPlus.Features.Sound.Infrastructure
         /// <summary>
         /// A null entry reads as 0 rather than throwing.
         /// </summary>
+        // 0 for a missing entry.
         private static float Read(ConfigEntry<float> entry)
         {
             return entry != null ? entry.Value : 0f;

@@ -16,12 +16,17 @@ namespace SuperSoundSliderThingPlus.Features.Sound.Infrastructure
     // Every sound the game starts, paired with its owner and category, kept in
     // memory only and reported only when asked. Static, so it survives scenes;
     // repeats of a pair only raise its count.
+    // Remembers which sounds were heard while recording is on, and how often. The file
+    // itself writes nothing. The dictionary is capped so a long recording session cannot
+    // use unbounded memory.
+    //
     internal static class SoundRecorder
     {
         /// <summary>
         /// Cap on distinct pairs; at the cap a new pair is dropped, while pairs already held keep
         /// counting.
         /// </summary>
+        // Row cap: big enough for every clip the game ships.
         internal const int MaxEntries = 20000;
 
         /// <summary>
@@ -34,6 +39,7 @@ namespace SuperSoundSliderThingPlus.Features.Sound.Infrastructure
         // Records one sound of a category. Returns true only when the sound and owner
         // pair is new and was recorded; a full record takes no new pairs but keeps
         // counting the ones it has.
+        // True the first time a sound/owner pair is seen (the caller logs exactly once).
         internal static bool Record(string sound, string owner, SoundCategory category)
         {
             if (RuleLog.IsOn())
@@ -43,6 +49,8 @@ namespace SuperSoundSliderThingPlus.Features.Sound.Infrastructure
             // Example: sound "Door" and owner "Gate" give key "Door | Gate". The category is not
             // part of the key, so the same pair under a later category raises the first entry's
             // count and keeps its first category.
+            // The key joins clip and owner, so one clip on two objects gives two rows. The
+            // category comes from the first sighting; later calls only raise the count.
             string key = sound + " | " + owner;
             Entry entry;
             if (Seen.TryGetValue(key, out entry))
@@ -69,6 +77,9 @@ namespace SuperSoundSliderThingPlus.Features.Sound.Infrastructure
         }
 
         // How many distinct sound and owner pairs have been recorded for one category.
+        /// <summary>
+        /// Walks every row on each call, so the cost grows with Distinct, up to MaxEntries.
+        /// </summary>
         internal static int DistinctIn(SoundCategory category)
         {
             if (RuleLog.IsOn())
@@ -92,6 +103,7 @@ namespace SuperSoundSliderThingPlus.Features.Sound.Infrastructure
         }
 
         // Whether a sound of this category whose key contains this part was recorded.
+        // Tests check a known sound landed under the right category.
         internal static bool Has(string soundPart, SoundCategory category)
         {
             if (RuleLog.IsOn())
@@ -119,6 +131,7 @@ namespace SuperSoundSliderThingPlus.Features.Sound.Infrastructure
         }
 
         // One line with the distinct count of every category.
+        // "Weather 80, WolfPup 12, ... ".
         internal static string Summary()
         {
             if (RuleLog.IsOn())
@@ -145,6 +158,7 @@ namespace SuperSoundSliderThingPlus.Features.Sound.Infrastructure
         }
 
         // Every pair with its category and count.
+        // "clip | owner = Weather x14; ...".
         internal static string List()
         {
             if (RuleLog.IsOn())
