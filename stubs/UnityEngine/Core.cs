@@ -97,7 +97,7 @@ namespace UnityEngine
     public class MonoBehaviour : Behaviour
     {
         private bool _started;
-        private readonly List<System.Collections.IEnumerator> _routines = new List<System.Collections.IEnumerator>();
+        private List<System.Collections.IEnumerator> _routines = new List<System.Collections.IEnumerator>();
 
         /// <summary>Steps the routine once now and once a frame after, until it ends.</summary>
         public void StartCoroutine(System.Collections.IEnumerator routine)
@@ -110,7 +110,13 @@ namespace UnityEngine
             GetType().GetMethod(method, System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic)?.Invoke(this, null);
         }
 
-        internal void RunAwake() => Call("Awake");
+        /// <summary>A clone starts fresh: no Start run yet and no routines of the original's.</summary>
+        internal void RunAwake()
+        {
+            _started = false;
+            _routines = new List<System.Collections.IEnumerator>();
+            Call("Awake");
+        }
         internal void RunOnDestroy() => Call("OnDestroy");
 
         /// <summary>One engine frame for this behaviour: Start the first time, then Update.</summary>
