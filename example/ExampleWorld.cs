@@ -98,7 +98,7 @@ namespace SuperSoundSliderThingPlus.Example
         /// <summary>Prefabs sit inactive, so nothing on them wakes until a copy is made.</summary>
         private static GameObject Prefab(string name)
         {
-            GameObject prefab = new GameObject(name);
+            GameObject prefab = new GameObject(name) { IsAsset = true };
             prefab.SetActive(false);
             prefab.AddComponent<ZNetView>();
             return prefab;

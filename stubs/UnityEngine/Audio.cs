@@ -58,7 +58,9 @@ namespace UnityEngine
         private float[] _last = new float[0];
 
         public AudioClip clip { get; set; }
-        public float volume { get; set; } = 1f;
+        private float _volume = 1f;
+        /// <summary>Kept within 0..1, as in the engine.</summary>
+        public float volume { get => _volume; set => _volume = Mathf.Clamp01(value); }
         public float pitch { get; set; } = 1f;
         public bool loop { get; set; }
         public bool mute { get; set; }
