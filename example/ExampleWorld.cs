@@ -22,8 +22,7 @@ namespace SuperSoundSliderThingPlus.Example
             Paths.BepInExRootPath = Path.Combine(root, "BepInEx");
             PlatformPrefs.FilePath = Path.Combine(root, "prefs.txt");
             PlatformPrefs.Load();
-            Manager = new GameObject("BepInEx_Manager");
-            Chainloader.Start(Manager, typeof(KydlCorePlugin), typeof(Plugin));
+            StartPlugins();
 
             GameObject game = new GameObject("_GameMain");
             game.AddComponent<AudioMan>();
@@ -54,6 +53,13 @@ namespace SuperSoundSliderThingPlus.Example
 
             Place("ssst_place_a", "ssst_track_a", new Vector3(30f, 0f, 0f));
             Place("ssst_place_b", "ssst_track_b", new Vector3(45f, 0f, 0f));
+        }
+
+        /// <summary>BepInEx's part: a manager object, then KydlCore and the mod on it.</summary>
+        internal static void StartPlugins()
+        {
+            Manager = new GameObject("BepInEx_Manager");
+            Chainloader.Start(Manager, typeof(KydlCorePlugin), typeof(Plugin));
         }
 
         /// <summary>Runs <paramref name="frames"/> engine frames.</summary>

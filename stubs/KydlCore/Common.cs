@@ -177,7 +177,8 @@ namespace KydlCore.Common
         public static SortedDictionary<string, MethodInfo> All()
         {
             SortedDictionary<string, MethodInfo> hooks = new SortedDictionary<string, MethodInfo>(StringComparer.Ordinal);
-            foreach (Assembly a in AppDomain.CurrentDomain.GetAssemblies().Where(a => !a.IsDynamic))
+            foreach (Assembly a in AppDomain.CurrentDomain.GetAssemblies()
+                .Where(a => !a.IsDynamic && a.GetReferencedAssemblies().Any(r => r.Name == typeof(TestHookHost).Assembly.GetName().Name)))
             {
                 Type[] types;
                 try { types = a.GetTypes(); } catch (ReflectionTypeLoadException e) { types = e.Types.Where(t => t != null).ToArray(); }
