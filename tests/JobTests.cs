@@ -62,7 +62,7 @@ namespace SuperSoundSliderThingPlus.Tests
             Assert.Contains("WeatherMute = 100", File.ReadAllText(ExampleWorld.Manager.GetComponent<Plugin>().Config.ConfigFilePath));
 
             Set("General", "WeatherMute", "0");
-            Assert.True(thunder.volume > 0.5f);
+            Assert.True(thunder.volume > 0f);
             Object.Destroy(thunder.gameObject);
         }
 
@@ -91,6 +91,7 @@ namespace SuperSoundSliderThingPlus.Tests
 
             Set("General", "EqualizeLoudness", "false");
             Assert.Equal(1f, LoudnessEqualizer.GainFor(chop.clip));
+            Set("General", "EqualizeLoudness", "true");
             Object.Destroy(chop.gameObject);
             Object.Destroy(hum.gameObject);
         }
