@@ -23,6 +23,9 @@ namespace SuperSoundSliderThingPlus.Example
             ExampleWorld.Start(root);
             ExampleWorld.Step(1);
             Console.WriteLine("world ready; files under " + root);
+            Console.WriteLine("prefabs: " + string.Join(", ", ZNetScene.instance.m_prefabs.Select(p => p.name)));
+            Console.WriteLine("music places: " + string.Join(", ", Resources.FindObjectsOfTypeAll<MusicVolume>()
+                .Select(v => v.gameObject.name + " '" + v.m_musicName + "' at " + v.transform.position + " radius " + v.m_radius)));
             Console.WriteLine(Help);
             string line;
             while ((line = Console.ReadLine()) != null)
@@ -59,8 +62,11 @@ namespace SuperSoundSliderThingPlus.Example
                     Player.m_localPlayer.transform.position = new Vector3(F(w[1]), 0f, F(w[2]));
                     return "player at " + Player.m_localPlayer.transform.position;
                 case "sources":
+                    float[] output = new float[1024];
+                    AudioListener.GetOutputData(output, 0);
                     return string.Join("\n", Resources.FindObjectsOfTypeAll<AudioSource>().Where(s => s.isPlaying)
-                        .Select(s => s.gameObject.name + " '" + s.clip.name + "' volume " + s.volume.ToString("F3", CultureInfo.InvariantCulture)));
+                        .Select(s => s.gameObject.name + " '" + s.clip.name + "' volume " + s.volume.ToString("F3", CultureInfo.InvariantCulture)))
+                        + "\nlistener output rms " + Math.Sqrt(output.Average(x => x * x)).ToString("F4", CultureInfo.InvariantCulture);
                 case "config":
                     ConfigFile config = ExampleWorld.Manager.GetComponent<Plugin>().Config;
                     if (!config.TryGetValue(new ConfigDefinition(w[1], w[2]), out ConfigEntryBase entry)) return "no setting " + w[1] + "/" + w[2];

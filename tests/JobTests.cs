@@ -38,10 +38,11 @@ namespace SuperSoundSliderThingPlus.Tests
             Harmony.GetAllPatchedMethods().Any(m => Harmony.GetPatchInfo(m).Owners.Contains(ModInfo.Guid));
 
         [Fact]
-        public void StartRegistersTabsAndPatchesAndStopTakesThemBack()
+        public void StartRegistersTabsAndPatchesAndStopTakesThemBackSettingsKept()
         {
             Assert.Equal(new[] { "sound", "example", "settings" }, KyHub.Tabs(ModInfo.Guid).Select(t => t.Id));
             Assert.True(Patched());
+            Set("General", "WolfPupMute", "77");
 
             Object.Destroy(ExampleWorld.Manager);
             Assert.Empty(KyHub.Tabs(ModInfo.Guid));
@@ -51,6 +52,7 @@ namespace SuperSoundSliderThingPlus.Tests
             ExampleWorld.Step(1);
             Assert.Equal(3, KyHub.Tabs(ModInfo.Guid).Count);
             Assert.True(Patched());
+            Assert.Equal(77f, ModSettings.WolfPupMute.Value);
         }
 
         [Fact]

@@ -55,6 +55,22 @@ namespace SuperSoundSliderThingPlus.Tests
             Assert.Equal(0.5f, loud.Value);
             Assert.Contains("limited", loud.Reason);
             Assert.Equal(2f, LoudnessRules.Gain(0.05f, 0.1f, 0.5f, 4f).Value, 3);
+            Assert.True(FloatCompare.Same(0.1f + 0.2f, 0.3f));
+        }
+
+        [Fact]
+        public void LoudnessEstimateIgnoresUnusableBlocksAndWaitsForEnough()
+        {
+            var estimate = new LoudnessEstimate();
+            Assert.False(estimate.Add(float.NaN));
+            Assert.False(estimate.Add(0f));
+            estimate.Add(0.1f);
+            estimate.Add(0.2f);
+            Assert.Equal(0f, estimate.Rms);
+            estimate.Add(0.2f);
+            Assert.Equal(0.173f, estimate.Rms, 3);
+            while (estimate.WantsMore) estimate.Add(0.1f);
+            Assert.False(estimate.Add(0.1f));
         }
 
         [Fact]
