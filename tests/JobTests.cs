@@ -1,7 +1,6 @@
 // One test a job, through the mod as the example host starts it in the stand-in world.
 using System.IO;
 using System.Linq;
-using BepInEx;
 using BepInEx.Configuration;
 using HarmonyLib;
 using KydlCore.Common;
@@ -118,7 +117,7 @@ namespace SuperSoundSliderThingPlus.Tests
         {
             Set("General", "LogSounds", "true");
             AudioSource hen = Spawn("sfx_hen_love");
-            string file = Path.Combine(Paths.BepInExRootPath, "cache", "KydlCore", ModInfo.Name, "sounds-heard.txt");
+            string file = ModCache.File(ModInfo.Name, SoundList.FileName);
             Assert.Contains("sfx_hen_love", File.ReadAllText(file));
 
             Set("General", "LogSounds", "false");
