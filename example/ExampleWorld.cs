@@ -41,11 +41,12 @@ namespace SuperSoundSliderThingPlus.Example
             scene.m_prefabs.Add(Sound("sfx_chop", Tone("chop_01", 300f, 0.05f)));
             GameObject portal = Sound("vfx_portal_activate", Tone("portal_hum", 110f, 0.4f));
             portal.AddComponent<EffectFade>();
+            portal.AddComponent<TeleportWorld>();
             scene.m_prefabs.Add(portal);
             scene.m_prefabs.Add(Sound("piece_shieldgenerator", Tone("shield_start", 150f, 0.4f)));
-            scene.m_prefabs.Add(Creature("Wolf_cub"));
-            scene.m_prefabs.Add(Creature("Hen"));
-            scene.m_prefabs.Add(Creature("Wolf"));
+            scene.m_prefabs.Add(Creature("Wolf_cub", Tone("wolf_cub_voice", 650f, 0.2f)));
+            scene.m_prefabs.Add(Creature("Hen", Tone("hen_voice", 850f, 0.15f)));
+            scene.m_prefabs.Add(Creature("Wolf", Tone("wolf_voice", 400f, 0.3f)));
 
             GameObject player = new GameObject("Player");
             player.AddComponent<ZNetView>();
@@ -94,9 +95,10 @@ namespace SuperSoundSliderThingPlus.Example
             return prefab;
         }
 
-        private static GameObject Creature(string name)
+        /// <summary>A creature with a looping voice of its own.</summary>
+        private static GameObject Creature(string name, AudioClip voice)
         {
-            GameObject prefab = Prefab(name);
+            GameObject prefab = Sound(name, voice);
             prefab.AddComponent<Character>().m_name = name;
             return prefab;
         }

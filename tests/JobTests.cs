@@ -11,6 +11,7 @@ using SuperSoundSliderThingPlus.Features.Example.Infrastructure;
 using SuperSoundSliderThingPlus.Features.Music.Domain;
 using SuperSoundSliderThingPlus.Features.Music.Infrastructure;
 using SuperSoundSliderThingPlus.Features.Sound.Infrastructure;
+using SuperSoundSliderThingPlus.Integrations.Valheim;
 using UnityEngine;
 using Xunit;
 
@@ -68,6 +69,22 @@ namespace SuperSoundSliderThingPlus.Tests
         }
 
         [Fact]
+        public void PortalMuteHoldsTheFadeAndShieldMuteScalesTheHum()
+        {
+            Set("General", "PortalMute", "100");
+            AudioSource portal = Spawn("vfx_portal_activate");
+            ExampleWorld.Step(40);
+            Assert.Equal(0f, portal.volume);
+            Set("General", "PortalMute", "0");
+
+            Set("General", "ShieldGeneratorMute", "50");
+            AudioSource generator = Spawn("piece_shieldgenerator");
+            Assert.StartsWith("hum clip shield_hum base 0.600 applied 0.300", TestHookHost.Invoke(ModInfo.Name + ".hum.info", new string[0]));
+            Object.Destroy(portal.gameObject);
+            Object.Destroy(generator.gameObject);
+        }
+
+        [Fact]
         public void GameMasterSliderMovesMasterMute()
         {
             PlatformPrefs.SetFloat("MasterVolume", 0.5f);
@@ -89,6 +106,7 @@ namespace SuperSoundSliderThingPlus.Tests
             float quiet = LoudnessEqualizer.GainFor(chop.clip);
             Assert.True(quiet > 1f, "quiet gain " + quiet);
             Assert.True(LoudnessEqualizer.GainFor(hum.clip) < quiet);
+            Assert.Equal(0.4f / Mathf.Sqrt(2f), ClipMeter.RmsOf(hum.clip), 2);
 
             Set("General", "EqualizeLoudness", "false");
             Assert.Equal(1f, LoudnessEqualizer.GainFor(chop.clip));
@@ -162,6 +180,14 @@ namespace SuperSoundSliderThingPlus.Tests
         {
             Assert.Contains("PASS", TestHookHost.Invoke(ModInfo.Name + ".selftest", new string[0]));
             Assert.Equal("True", TestHookHost.Invoke(ModInfo.Name + ".featureRunning", new[] { "sound" }));
+
+            TestHookHost.Invoke(ModInfo.Name + ".mob.forget", new string[0]);
+            TestHookHost.Invoke(ModInfo.Name + ".arena", new string[0]);
+            TestHookHost.Invoke(ModInfo.Name + ".mob.tourStart", new[] { "1", "Wolf" });
+            ExampleWorld.Step(200);
+            Assert.Equal("2", TestHookHost.Invoke(ModInfo.Name + ".mob.report", new string[0]));
+            Player.m_localPlayer.transform.position = Vector3.zero;
+            ExampleWorld.Step(10);
         }
     }
 }

@@ -56,6 +56,7 @@ namespace UnityEngine
     {
         private int _position;
         private float[] _last = new float[0];
+        private float _playedVolume;
 
         public AudioClip clip { get; set; }
         private float _volume = 1f;
@@ -79,11 +80,11 @@ namespace UnityEngine
         public void Stop() => isPlaying = false;
         public void PlayOneShot(AudioClip c) { clip = c; Play(); }
 
-        /// <summary>What this source puts out: its clip at its volume, silent when muted or stopped.</summary>
+        /// <summary>What this source last put out: its clip at the volume its last frame played at, silent when muted or stopped.</summary>
         public void GetOutputData(float[] samples, int channel)
         {
             if (_last.Length < samples.Length) _last = Next(samples.Length);
-            float gain = isPlaying && !mute ? volume : 0f;
+            float gain = isPlaying && !mute ? _playedVolume : 0f;
             for (int i = 0; i < samples.Length; i++) samples[i] = _last[i] * gain;
         }
 
@@ -97,6 +98,7 @@ namespace UnityEngine
         /// <summary>Moves the play head on by one frame's worth of samples.</summary>
         internal void Advance(float dt)
         {
+            _playedVolume = volume;
             if (!isPlaying || clip == null || clip.frequency == 0) return;
             _position += (int)(dt * clip.frequency * pitch);
             _last = new float[0];

@@ -71,6 +71,7 @@ public class AudioMan : MonoBehaviour
         m_ambientLoopSource = Loop("ambient", sfx);
         m_windLoopSource = Loop("wind", sfx);
         m_shieldHumSource = Loop("shield_hum", sfx);
+        m_shieldHumSource.volume = 0.6f;
         SetSFXVolume(PlatformPrefs.GetFloat("SfxVolume", 1f));
     }
 
@@ -113,7 +114,6 @@ public class AudioMan : MonoBehaviour
     {
         Player p = Player.m_localPlayer;
         bool near = p != null && ZNetScene.instance != null && ZNetScene.instance.Live.Any(g => g != null && g.name.StartsWith("piece_shieldgenerator") && Vector3.Distance(g.transform.position, p.transform.position) < 20f);
-        m_shieldHumSource.volume = near ? 0.6f : 0f;
         if (near && !m_shieldHumSource.isPlaying) m_shieldHumSource.Play();
         if (!near) m_shieldHumSource.Stop();
     }
