@@ -32,12 +32,15 @@ namespace SuperSoundSliderThingPlus.Testing.TestHooks
         /// coroutine.
         /// </summary>
         static SoundSweeper _current;
+        // The sound being read now, destroyed with the sweep if a new Begin cuts it short.
+        GameObject _spawned;
         internal string Summary { get; private set; } = "not started";
         internal bool Done { get; private set; }
 
         internal static bool Begin()
         {
             if (Player.m_localPlayer == null) return false;
+            if (_current != null && _current._spawned != null) Destroy(_current._spawned);
             if (_current != null) Destroy(_current.gameObject);
             _current = new GameObject("SSST_SoundSweep").AddComponent<SoundSweeper>();
             _current.StartCoroutine(_current.Run());
@@ -81,6 +84,7 @@ namespace SuperSoundSliderThingPlus.Testing.TestHooks
             foreach (GameObject prefab in prefabs)
             {
                 GameObject go = UnityEngine.Object.Instantiate(prefab, position, Quaternion.identity);
+                _spawned = go;
                 ZSFX sfx = go.GetComponent<ZSFX>();
                 AudioSource source = go.GetComponent<AudioSource>();
                 // A clip that plays on awake is not started a second time.

@@ -235,6 +235,8 @@ internal static class MixTestHooks
         {
             // Destroy removes the object later in the frame; the field is cleared at once
             // regardless.
+            // The clip was made at run time, so it is destroyed with the tone.
+            Object.Destroy(_tone.GetComponent<AudioSource>().clip);
             Object.Destroy(_tone);
         }
 

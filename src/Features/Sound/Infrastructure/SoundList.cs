@@ -85,7 +85,7 @@ namespace SuperSoundSliderThingPlus.Features.Sound.Infrastructure
         {
             // Checked before LineOf, so a switched-off setting costs no string work and no file
             // read.
-            if (!On || string.IsNullOrEmpty(name))
+            if (!On || CleanName(name).Length == 0)
             {
                 if (RuleLog.IsOn())
                 {
