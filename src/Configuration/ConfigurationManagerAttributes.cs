@@ -40,9 +40,9 @@ namespace SuperSoundSliderThingPlus.Configuration
             if (RuleLog.IsOn()) Verbose($"{nameof(ConfigOrder)}.{nameof(First)}(description={description})");
             // No accepted-value range is given; the attributes object goes in as the description's
             // tag.
-            ConfigDescription _r = (new ConfigDescription(description, null, new ConfigurationManagerAttributes { Order = FirstOrder }));
-            if (RuleLog.IsOn()) Verbose($"{nameof(ConfigOrder)}.{nameof(First)}: returns {_r} (line 25)");
-            return _r;
+            ConfigDescription result = (new ConfigDescription(description, null, new ConfigurationManagerAttributes { Order = FirstOrder }));
+            if (RuleLog.IsOn()) Verbose($"{nameof(ConfigOrder)}.{nameof(First)}: returns {result} (line 25)");
+            return result;
         }
 
         /// <summary>The value carrying an explicit order at the very bottom of its section.</summary>
@@ -51,9 +51,9 @@ namespace SuperSoundSliderThingPlus.Configuration
             if (RuleLog.IsOn()) Verbose($"{nameof(ConfigOrder)}.{nameof(Last)}(description={description})");
             // Same shape as First but with the low order, so the entry sorts after others in its
             // section.
-            ConfigDescription _r = (new ConfigDescription(description, null, new ConfigurationManagerAttributes { Order = LastOrder }));
-            if (RuleLog.IsOn()) Verbose($"{nameof(ConfigOrder)}.{nameof(Last)}: returns {_r} (line 31)");
-            return _r;
+            ConfigDescription result = (new ConfigDescription(description, null, new ConfigurationManagerAttributes { Order = LastOrder }));
+            if (RuleLog.IsOn()) Verbose($"{nameof(ConfigOrder)}.{nameof(Last)}: returns {result} (line 31)");
+            return result;
         }
     }
 }

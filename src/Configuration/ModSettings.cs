@@ -97,7 +97,7 @@ namespace SuperSoundSliderThingPlus.Configuration
         {
             // Captured before the first Bind and handed to ApplyCommaFix after the last. Keep
             // every new Bind between the two calls.
-            string[] trash = ConfigTools.Capture(c);
+            string[] captured = ConfigTools.Capture(c);
 
             // The section and key are the names stored in the file. Renaming one makes BepInEx
             // start a new entry at its default.
@@ -150,7 +150,7 @@ namespace SuperSoundSliderThingPlus.Configuration
                 "What a point of interest's music does to music already playing: KeepPlaying ="
                 + " it waits, Both = both play, ClosestWins = the closest point of interest plays.");
 
-            ConfigTools.ApplyCommaFix(c, trash);
+            ConfigTools.ApplyCommaFix(c, captured);
             ConfigTools.DropRemoved(c);
 
             // Subscribed after every Bind, so EnableAll is set when this runs. It only logs.

@@ -176,22 +176,22 @@ internal sealed class ViewerSettings
     {
         // An infinity takes the default, not the nearer bound: RotateSpeed +infinity becomes 0.4,
         // while RotateSpeed 5 becomes 2.
-        float fixed_ = float.IsNaN(v) || float.IsInfinity(v) ? def : Math.Max(min, Math.Min(max, v));
-        // Written as a negated <= so NaN counts as a change. For a NaN input, fixed_ - v is NaN,
+        float fixedValue = float.IsNaN(v) || float.IsInfinity(v) ? def : Math.Max(min, Math.Min(max, v));
+        // Written as a negated <= so NaN counts as a change. For a NaN input, fixedValue - v is NaN,
         // the comparison is false and the counter goes up. An infinite input gives an infinite
         // difference, which also fails the test.
-        if (!(Math.Abs(fixed_ - v) <= 1e-6f))
+        if (!(Math.Abs(fixedValue - v) <= 1e-6f))
         {
             changed++;
             if (log != null)
             {
                 // The incoming value is logged as it was, so a NaN or infinity shows up in the
                 // line.
-                log("ViewerSettings: " + name + " " + F(v) + " is outside " + F(min) + ".." + F(max) + ", using " + F(fixed_));
+                log("ViewerSettings: " + name + " " + F(v) + " is outside " + F(min) + ".." + F(max) + ", using " + F(fixedValue));
             }
         }
 
-        return fixed_;
+        return fixedValue;
     }
 
     /// <summary>

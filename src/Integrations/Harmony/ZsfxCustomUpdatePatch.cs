@@ -129,7 +129,7 @@ internal static class ZsfxCustomUpdatePatch
             if (!FloatCompare.Same(entry.CustomFactor, 1f))
                 ModLog.Verbose($"ZsfxCustomUpdatePatch: '{entry.Name}' has its own slider, factor {entry.CustomFactor:0.##}");
         }
-        float return_value = entry.CustomFactor; if (RuleLog.IsOn()) ModLog.Every("SoundEntry.CustomFactorOf:71", 2.0, $"SoundEntry.CustomFactorOf: returns {return_value} (line 71)"); return return_value;
+        float result = entry.CustomFactor; if (RuleLog.IsOn()) ModLog.Every("SoundEntry.CustomFactorOf:71", 2.0, $"SoundEntry.CustomFactorOf: returns {result} (line 71)"); return result;
     }
 
     /// <summary>

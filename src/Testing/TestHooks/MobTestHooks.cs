@@ -385,7 +385,7 @@ internal sealed class MobTour : MonoBehaviour
         // inclusive lower bound and SSST_TOUR_TO an exclusive upper bound. With FROM "D" and TO
         // "G", names starting with D, E or F pass.
         string tourFrom = Environment.GetEnvironmentVariable("SSST_TOUR_FROM") ?? "";
-        string filterTo = Environment.GetEnvironmentVariable("SSST_TOUR_TO") ?? "";
+        string tourTo = Environment.GetEnvironmentVariable("SSST_TOUR_TO") ?? "";
         List<string> names = new List<string>();
         foreach (GameObject p in ZNetScene.instance.m_prefabs)
         {
@@ -403,7 +403,7 @@ internal sealed class MobTour : MonoBehaviour
             {
                 continue;
             }
-            if (filterTo.Length > 0 && string.CompareOrdinal(p.name, filterTo) >= 0)
+            if (tourTo.Length > 0 && string.CompareOrdinal(p.name, tourTo) >= 0)
             {
                 continue;
             }

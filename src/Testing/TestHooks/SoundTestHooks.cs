@@ -429,16 +429,16 @@ namespace SuperSoundSliderThingPlus.Testing.TestHooks
         [TestHook("SuperSoundSliderThingPlus.hum.info")]
         private static string HumInfo()
         {
-            float originalPitch;
-            float appliedPitch;
+            float baseVolume;
+            float appliedVolume;
             string name;
-            if (!ShieldHumPatch.TryGetLast(out originalPitch, out appliedPitch, out name))
+            if (!ShieldHumPatch.TryGetLast(out baseVolume, out appliedVolume, out name))
             {
                 return "Failed: the patch has not seen the hum source";
             }
 
-            string read = "hum clip " + name + " base " + originalPitch.ToString("F3") + " applied " +
-                          appliedPitch.ToString("F3");
+            string read = "hum clip " + name + " base " + baseVolume.ToString("F3") + " applied " +
+                          appliedVolume.ToString("F3");
             ModLog.Info("SoundTestHooks: HUM " + read);
             return read;
         }
@@ -446,20 +446,20 @@ namespace SuperSoundSliderThingPlus.Testing.TestHooks
         [TestHook("SuperSoundSliderThingPlus.hum.ratioNear")]
         private static bool HumRatioNear(double expected, double tolerance)
         {
-            float originalPitch;
-            float appliedPitch;
+            float baseVolume;
+            float appliedVolume;
             string name;
-            // A base pitch at or below 0.0005 fails instead of giving an unbounded ratio.
-            if (!ShieldHumPatch.TryGetLast(out originalPitch, out appliedPitch, out name) ||
-                originalPitch <= 0.0005f)
+            // A base volume at or below 0.0005 fails instead of giving an unbounded ratio.
+            if (!ShieldHumPatch.TryGetLast(out baseVolume, out appliedVolume, out name) ||
+                baseVolume <= 0.0005f)
             {
                 return false;
             }
 
-            double ratio = appliedPitch / originalPitch;
+            double ratio = appliedVolume / baseVolume;
             bool ok = Math.Abs(ratio - expected) <= tolerance;
-            ModLog.Info("SoundTestHooks: HUM " + name + " base " + originalPitch.ToString("F3") +
-                        " applied " + appliedPitch.ToString("F3") + " ratio " + ratio.ToString("F3") +
+            ModLog.Info("SoundTestHooks: HUM " + name + " base " + baseVolume.ToString("F3") +
+                        " applied " + appliedVolume.ToString("F3") + " ratio " + ratio.ToString("F3") +
                         " expected " + expected + " -> " + (ok ? "ok" : "WRONG"));
             return ok;
         }

@@ -53,9 +53,9 @@ namespace SuperSoundSliderThingPlus.Features.Example.Application
             OperationResponse<float> decided = _pipeline.Run(command);
             // The executor gets the decided value, not the requested one, so a clamped 10 is
             // applied rather than 12; the executor may still reject for ownership.
-            OperationResponse<float> _r = decided.IsSuccess ? _executor.Apply(decided.Value) : decided;
-            if (RuleLog.IsOn()) Verbose($"{nameof(SetExampleValueHandler)}.{nameof(Handle)}: returns {_r} (line 34)");
-            return _r;
+            OperationResponse<float> result = decided.IsSuccess ? _executor.Apply(decided.Value) : decided;
+            if (RuleLog.IsOn()) Verbose($"{nameof(SetExampleValueHandler)}.{nameof(Handle)}: returns {result} (line 34)");
+            return result;
         }
     }
 }

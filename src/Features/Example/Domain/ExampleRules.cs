@@ -40,15 +40,15 @@ namespace SuperSoundSliderThingPlus.Features.Example.Domain
             // would pass it through unchanged.
             if (float.IsNaN(requested) || float.IsInfinity(requested))
             {
-                OperationResponse<float> _r = OperationResponse<float>.Rejected(NotANumber); if (RuleLog.IsOn()) Verbose($"{nameof(ExampleRules)}.{nameof(Decide)}: returns {_r} (line 19)"); return _r;
+                OperationResponse<float> rejected = OperationResponse<float>.Rejected(NotANumber); if (RuleLog.IsOn()) Verbose($"{nameof(ExampleRules)}.{nameof(Decide)}: returns {rejected} (line 19)"); return rejected;
             }
             // Example: -3 becomes 0, 12 becomes 10, and 7.5 stays 7.5.
             float value = requested < Min ? Min : requested > Max ? Max : requested;
             // A difference under 1e-6 counts as unchanged, so 7.5 reports "in range" and 12
             // reports "clamped into range".
-            OperationResponse<float> _r2 = (OperationResponse<float>.Success(value, Math.Abs(value - requested) < 1e-6f ? InRange : Clamped));
-            if (RuleLog.IsOn()) Verbose($"{nameof(ExampleRules)}.{nameof(Decide)}: returns {_r2} (line 21)");
-            return _r2;
+            OperationResponse<float> result = (OperationResponse<float>.Success(value, Math.Abs(value - requested) < 1e-6f ? InRange : Clamped));
+            if (RuleLog.IsOn()) Verbose($"{nameof(ExampleRules)}.{nameof(Decide)}: returns {result} (line 21)");
+            return result;
         }
     }
 }

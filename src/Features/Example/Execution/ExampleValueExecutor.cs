@@ -43,13 +43,13 @@ namespace SuperSoundSliderThingPlus.Features.Example.Execution
             // trace.
             if (RuleLog.IsOn()) Every($"{nameof(ExampleValueExecutor)}.{nameof(Apply)}", 2d, $"{nameof(ExampleValueExecutor)}.{nameof(Apply)}(value={value})");
             // A rejection returns before _apply, so the stored value is unchanged.
-            if (!_owner.IsOwner) { OperationResponse<float> _r = OperationResponse<float>.Rejected(NotOwner); if (RuleLog.IsOn()) Every($"{nameof(ExampleValueExecutor)}.{nameof(Apply)}:30", 2d, $"{nameof(ExampleValueExecutor)}.{nameof(Apply)}: returns {_r} (line 30)"); return _r; }
+            if (!_owner.IsOwner) { OperationResponse<float> rejected = OperationResponse<float>.Rejected(NotOwner); if (RuleLog.IsOn()) Every($"{nameof(ExampleValueExecutor)}.{nameof(Apply)}:30", 2d, $"{nameof(ExampleValueExecutor)}.{nameof(Apply)}: returns {rejected} (line 30)"); return rejected; }
             // The write runs before the success response is built; an exception from the delegate
             // escapes without a response.
             _apply(value);
-            OperationResponse<float> _r2 = (OperationResponse<float>.Success(value, Applied));
-            if (RuleLog.IsOn()) Every($"{nameof(ExampleValueExecutor)}.{nameof(Apply)}:32", 2d, $"{nameof(ExampleValueExecutor)}.{nameof(Apply)}: returns {_r2} (line 32)");
-            return _r2;
+            OperationResponse<float> result = (OperationResponse<float>.Success(value, Applied));
+            if (RuleLog.IsOn()) Every($"{nameof(ExampleValueExecutor)}.{nameof(Apply)}:32", 2d, $"{nameof(ExampleValueExecutor)}.{nameof(Apply)}: returns {result} (line 32)");
+            return result;
         }
     }
 }

@@ -34,16 +34,16 @@ namespace SuperSoundSliderThingPlus.Features.Music.Domain
             if (bossMusicActive) return false; // nothing is allowed over boss music (MSC-002)
             // KeepPlaying ignores distances: the new track may start only when no other POI track
             // is active.
-            if (mode == MusicOverlapMode.KeepPlaying) { bool _r = !otherPoiPlaying; if (RuleLog.IsOn()) Verbose($"{nameof(MusicOverlapRules)}.{nameof(Allow)}: returns {_r} (line 26)"); return _r; }
+            if (mode == MusicOverlapMode.KeepPlaying) { bool allowed = !otherPoiPlaying; if (RuleLog.IsOn()) Verbose($"{nameof(MusicOverlapRules)}.{nameof(Allow)}: returns {allowed} (line 26)"); return allowed; }
             // Both lets every soundmark play regardless of the other track or distances.
             if (mode == MusicOverlapMode.Both) { if (RuleLog.IsOn()) Verbose($"{nameof(MusicOverlapRules)}.{nameof(Allow)}: returns true (line 25) - inputs (mode={mode}, bossMusicActive={bossMusicActive}, otherPoiPlaying={otherPoiPlaying}, ownDistance={ownDistance}, nearestOtherDistance={nearestOtherDistance})"); return true; }
 
             // Any other mode compares distances. Example: own 12 m, other 8 m, so blocked; other
             // at infinity, so allowed. Writing it as not-less-than also allows when either
             // distance is NaN, since every comparison with NaN is false.
-            bool __r = !(nearestOtherDistance < ownDistance);
-            if (RuleLog.IsOn()) Verbose($"{nameof(MusicOverlapRules)}.{nameof(Allow)}: returns {__r} (line 27)");
-            return __r; // closest wins; a tie lets this one play (MSC-002)
+            bool result = !(nearestOtherDistance < ownDistance);
+            if (RuleLog.IsOn()) Verbose($"{nameof(MusicOverlapRules)}.{nameof(Allow)}: returns {result} (line 27)");
+            return result; // closest wins; a tie lets this one play (MSC-002)
         }
 
         /// <summary>Does the track's name contain "boss"? (MSC-002)</summary>

@@ -248,9 +248,9 @@ namespace SuperSoundSliderThingPlus.Features.Music.Infrastructure
                 if (d < nearest) nearest = d;
             }
             {
-                float __r = nearest;
-                if (RuleLog.IsOn()) Verbose($"{nameof(PoiMusic)}.{nameof(NearestOther)}: returns {__r} (line 86)");
-                return __r;
+                float result = nearest;
+                if (RuleLog.IsOn()) Verbose($"{nameof(PoiMusic)}.{nameof(NearestOther)}: returns {result} (line 86)");
+                return result;
             }
         }
 
@@ -283,9 +283,9 @@ namespace SuperSoundSliderThingPlus.Features.Music.Infrastructure
             if (RuleLog.IsOn()) Verbose($"{nameof(PoiMusic)}.{nameof(ForgetTrack)}(): forgetting '{_poiTrack}'");
             _poiTrack = string.Empty;
             _poiTrackAt = -100f;
-            bool __r = _poiTrack.Length == 0;
-            if (RuleLog.IsOn()) Verbose($"{nameof(PoiMusic)}.{nameof(ForgetTrack)}: returns {__r}");
-            return __r;
+            bool result = _poiTrack.Length == 0;
+            if (RuleLog.IsOn()) Verbose($"{nameof(PoiMusic)}.{nameof(ForgetTrack)}: returns {result}");
+            return result;
         }
 
         /// <summary>Everything, for a world change. <returns>True when the volumes are forgotten.</returns></summary>
@@ -299,9 +299,9 @@ namespace SuperSoundSliderThingPlus.Features.Music.Infrastructure
             _lastOutcome = string.Empty;
             _poiTrack = string.Empty;
             _poiTrackAt = -100f;
-            bool __r = Volumes.Count == 0;
-            if (RuleLog.IsOn()) Verbose($"{nameof(PoiMusic)}.{nameof(Reset)}: returns {__r} (line 109)");
-            return __r;
+            bool result = Volumes.Count == 0;
+            if (RuleLog.IsOn()) Verbose($"{nameof(PoiMusic)}.{nameof(Reset)}: returns {result} (line 109)");
+            return result;
         }
     }
 }

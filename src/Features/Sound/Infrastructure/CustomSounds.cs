@@ -44,7 +44,7 @@ internal static class CustomSounds
             _stale = true;
         };
         // Returns how many names are bound after the first sync.
-        int return_value = Sync(); if (RuleLog.IsOn()) ModLog.Every("CustomSounds.Initialize:34", 2.0, $"CustomSounds.Initialize: returns {return_value} (line 34)"); return return_value;
+        int result = Sync(); if (RuleLog.IsOn()) ModLog.Every("CustomSounds.Initialize:34", 2.0, $"CustomSounds.Initialize: returns {result} (line 34)"); return result;
     }
 
     /// <summary>The current pattern list.</summary>
@@ -53,7 +53,7 @@ internal static class CustomSounds
         if (RuleLog.IsOn()) ModLog.Verbose($"CustomSounds.Names(): {_names.Count} name(s), stale={_stale}");
         Ensure();
         // A copy is returned, so callers cannot change the list Sync owns.
-        List<string> return_value = new List<string>(_names); if (RuleLog.IsOn()) ModLog.Verbose($"CustomSounds.Names: returns {return_value} (line 42)"); return return_value;
+        List<string> result = new List<string>(_names); if (RuleLog.IsOn()) ModLog.Verbose($"CustomSounds.Names: returns {result} (line 42)"); return result;
     }
 
     /// <summary>The slider of the best pattern the sound's normalised name contains, 1 if none.</summary>
@@ -67,7 +67,7 @@ internal static class CustomSounds
         if (index < 0 || !Bound.TryGetValue(_names[index], out ConfigEntry<float> entry)) { if (RuleLog.IsOn()) ModLog.Every("CustomSounds.FactorFor:56", 2.0, $"CustomSounds.FactorFor: returns 1f (line 56) - inputs (normalisedSound={normalisedSound})"); return 1f; }
         // The stored value is a mute percentage (0 = full loudness, 100 = muted), which
         // CustomSoundRules.Factor turns into the multiplier.
-        float return_value = CustomSoundRules.Factor(entry.Value); if (RuleLog.IsOn()) ModLog.Every("CustomSounds.FactorFor:57", 2.0, $"CustomSounds.FactorFor: returns {return_value} (line 57)"); return return_value;
+        float result = CustomSoundRules.Factor(entry.Value); if (RuleLog.IsOn()) ModLog.Every("CustomSounds.FactorFor:57", 2.0, $"CustomSounds.FactorFor: returns {result} (line 57)"); return result;
     }
 
     /// <summary>The slider of an exact bound name.</summary>
@@ -77,9 +77,9 @@ internal static class CustomSounds
         Ensure();
         // The name is normalised before lookup, so callers may pass it unnormalised; an unbound
         // name yields null.
-        bool return_value = Bound.TryGetValue(CustomSoundRules.Normalise(name), out ConfigEntry<float> entry);
-        if (RuleLog.IsOn()) ModLog.Verbose($"CustomSounds.EntryOf: returns {(return_value ? "the slider" : "null")} for '{name}'");
-        return return_value ? entry : null;
+        bool found = Bound.TryGetValue(CustomSoundRules.Normalise(name), out ConfigEntry<float> entry);
+        if (RuleLog.IsOn()) ModLog.Verbose($"CustomSounds.EntryOf: returns {(found ? "the slider" : "null")} for '{name}'");
+        return found ? entry : null;
     }
 
     /// <summary>Adds a name to the list and binds its slider.</summary>
@@ -93,7 +93,7 @@ internal static class CustomSounds
         ModSettings.CustomSoundNames.Value = CustomSoundRules.AddName(ModSettings.CustomSoundNames.Value, normalised);
         Sync();
         // Only the binding is checked, so a name that was already listed also gives true.
-        bool return_value = Bound.ContainsKey(normalised); if (RuleLog.IsOn()) ModLog.Every("CustomSounds.Add:68", 2.0, $"CustomSounds.Add: returns {return_value} (line 68)"); return return_value;
+        bool result = Bound.ContainsKey(normalised); if (RuleLog.IsOn()) ModLog.Every("CustomSounds.Add:68", 2.0, $"CustomSounds.Add: returns {result} (line 68)"); return result;
     }
 
     /// <summary>Removes a name from the list and unbinds its slider.</summary>
@@ -106,7 +106,7 @@ internal static class CustomSounds
         bool wasBound = Bound.ContainsKey(normalised);
         ModSettings.CustomSoundNames.Value = CustomSoundRules.RemoveName(ModSettings.CustomSoundNames.Value, normalised);
         Sync();
-        bool return_value = wasBound && !Bound.ContainsKey(normalised); if (RuleLog.IsOn()) ModLog.Every("CustomSounds.Remove:79", 2.0, $"CustomSounds.Remove: returns {return_value} (line 79)"); return return_value;
+        bool result = wasBound && !Bound.ContainsKey(normalised); if (RuleLog.IsOn()) ModLog.Every("CustomSounds.Remove:79", 2.0, $"CustomSounds.Remove: returns {result} (line 79)"); return result;
     }
 
     /// <summary>
@@ -201,7 +201,7 @@ internal static class CustomSounds
         string english = SoundEnglish.Of(name);
         // The note is appended only when the English word is non-empty and differs from the name
         // ignoring case. For example, a name whose English word is the same gives an empty note.
-        string return_value = english.Length > 0 && !english.Equals(name, StringComparison.OrdinalIgnoreCase) ? $" ({english})" : string.Empty; if (RuleLog.IsOn()) ModLog.Every("CustomSounds.EnglishNote:154", 2.0, $"CustomSounds.EnglishNote: returns {return_value} (line 154) - inputs (name={name})"); return return_value;
+        string result = english.Length > 0 && !english.Equals(name, StringComparison.OrdinalIgnoreCase) ? $" ({english})" : string.Empty; if (RuleLog.IsOn()) ModLog.Every("CustomSounds.EnglishNote:154", 2.0, $"CustomSounds.EnglishNote: returns {result} (line 154) - inputs (name={name})"); return result;
     }
 
     /// <summary>Removes a name's entry. Its value stays on disk in case the name comes back.</summary>

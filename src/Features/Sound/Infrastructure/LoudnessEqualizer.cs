@@ -29,7 +29,7 @@ internal static class LoudnessEqualizer
         if (RuleLog.IsOn()) ModLog.Every("LoudnessEqualizer.Active", 2.0, $"LoudnessEqualizer.Active: feature={SoundFeature.Instance != null}, running={SoundFeature.Instance != null && SoundFeature.Instance.Running}, setting={ModSettings.EqualizeLoudness != null && ModSettings.EqualizeLoudness.Value}");
         SoundFeature feature = SoundFeature.Instance;
         // EqualizeLoudness is null-checked, so while it is unbound the equalizer counts as off.
-        bool return_value = feature != null && feature.Running && ModSettings.EqualizeLoudness != null && ModSettings.EqualizeLoudness.Value; if (RuleLog.IsOn()) ModLog.Every("LoudnessEqualizer.Active:23", 2.0, $"LoudnessEqualizer.Active: returns {return_value} (line 23)"); return return_value;
+        bool result = feature != null && feature.Running && ModSettings.EqualizeLoudness != null && ModSettings.EqualizeLoudness.Value; if (RuleLog.IsOn()) ModLog.Every("LoudnessEqualizer.Active:23", 2.0, $"LoudnessEqualizer.Active: returns {result} (line 23)"); return result;
     }
 
     /// <summary>
@@ -54,7 +54,7 @@ internal static class LoudnessEqualizer
             ModLog.Warn($"LoudnessEqualizer: gain rejected - {gain.Reason} (the clip is left alone)");
             return 1f;
         }
-        float return_value = gain.Value; if (RuleLog.IsOn()) ModLog.Every("LoudnessEqualizer.GainFor:38", 2.0, $"LoudnessEqualizer.GainFor: returns {return_value} (line 38)"); return return_value;
+        float result = gain.Value; if (RuleLog.IsOn()) ModLog.Every("LoudnessEqualizer.GainFor:38", 2.0, $"LoudnessEqualizer.GainFor: returns {result} (line 38)"); return result;
     }
 
     /// <summary>Forwards the patch's postfix volume reading to the measurer.</summary>

@@ -151,7 +151,7 @@ namespace SuperSoundSliderThingPlus.Features.Sound.Infrastructure
             {
                 changed &= this.PullOne(slider);
             }
-            { var _r = changed; if (RuleLog.IsOn()) { ModLog.Every("SoundFeature.Pull:85", 2.0, $"SoundFeature.Pull: returns {_r} (line 85)"); } return _r; }
+            { var result = changed; if (RuleLog.IsOn()) { ModLog.Every("SoundFeature.Pull:85", 2.0, $"SoundFeature.Pull: returns {result} (line 85)"); } return result; }
         }
 
         /// <summary>
@@ -278,9 +278,9 @@ namespace SuperSoundSliderThingPlus.Features.Sound.Infrastructure
         private static string KeyOf(SoundSlider slider)
         {
             if (RuleLog.IsOn()) { ModLog.Every("SoundFeature.KeyOf", 2.0, $"SoundFeature.KeyOf(slider={slider})"); }
-            if (slider == SoundSlider.Effects) { string _r = "SfxVolume"; if (RuleLog.IsOn()) { ModLog.Every("SoundFeature.KeyOf:143", 2.0, $"SoundFeature.KeyOf: returns {_r} (line 143)"); } return _r; }
-            if (slider == SoundSlider.Music) { string _r = "MusicVolume"; if (RuleLog.IsOn()) { ModLog.Every("SoundFeature.KeyOf:142", 2.0, $"SoundFeature.KeyOf: returns {_r} (line 142)"); } return _r; }
-            { string _r = "MasterVolume"; if (RuleLog.IsOn()) { ModLog.Every("SoundFeature.KeyOf:144", 2.0, $"SoundFeature.KeyOf: returns {_r} (line 144)"); } return _r; }
+            if (slider == SoundSlider.Effects) { string result = "SfxVolume"; if (RuleLog.IsOn()) { ModLog.Every("SoundFeature.KeyOf:143", 2.0, $"SoundFeature.KeyOf: returns {result} (line 143)"); } return result; }
+            if (slider == SoundSlider.Music) { string result = "MusicVolume"; if (RuleLog.IsOn()) { ModLog.Every("SoundFeature.KeyOf:142", 2.0, $"SoundFeature.KeyOf: returns {result} (line 142)"); } return result; }
+            { string result = "MasterVolume"; if (RuleLog.IsOn()) { ModLog.Every("SoundFeature.KeyOf:144", 2.0, $"SoundFeature.KeyOf: returns {result} (line 144)"); } return result; }
         }
 
         /// <summary>

@@ -70,7 +70,7 @@ namespace SuperSoundSliderThingPlus.Features.Sound.Infrastructure
             // volume of 0.25 gives 0.5, and 1 gives 1, so quiet settings are scaled down less than
             // linearly.
             if (feature == null || !feature.Running) { if (RuleLog.IsOn()) { ModLog.Every("SoundLevels.UngroupedMasterFactor:35", 2.0, $"SoundLevels.UngroupedMasterFactor: returns 1f (line 35) - when feature == null || !feature.Running: feature={feature}"); } return 1f; }
-            { float _r = Mathf.Sqrt(GameVolume.Master()); if (RuleLog.IsOn()) { ModLog.Every("SoundLevels.UngroupedMasterFactor:36", 2.0, $"SoundLevels.UngroupedMasterFactor: returns {_r} (line 36)"); } return _r; }
+            { float result = Mathf.Sqrt(GameVolume.Master()); if (RuleLog.IsOn()) { ModLog.Every("SoundLevels.UngroupedMasterFactor:36", 2.0, $"SoundLevels.UngroupedMasterFactor: returns {result} (line 36)"); } return result; }
         }
 
         /// <summary>
@@ -94,14 +94,14 @@ namespace SuperSoundSliderThingPlus.Features.Sound.Infrastructure
             if (RuleLog.IsOn()) { ModLog.Every("SoundLevels.EntryOf", 2.0, $"SoundLevels.EntryOf(slider={slider})"); }
             switch (slider)
             {
-                case SoundSlider.Master: { var _r = ModSettings.MasterMute; if (RuleLog.IsOn()) { ModLog.Every("SoundLevels.EntryOf:48", 2.0, $"SoundLevels.EntryOf: returns {_r} (line 48)"); } return _r; }
-                case SoundSlider.Weather: { var _r = ModSettings.WeatherMute; if (RuleLog.IsOn()) { ModLog.Every("SoundLevels.EntryOf:49", 2.0, $"SoundLevels.EntryOf: returns {_r} (line 49)"); } return _r; }
-                case SoundSlider.WolfPup: { var _r = ModSettings.WolfPupMute; if (RuleLog.IsOn()) { ModLog.Every("SoundLevels.EntryOf:50", 2.0, $"SoundLevels.EntryOf: returns {_r} (line 50)"); } return _r; }
-                case SoundSlider.ShieldGenerator: { var _r = ModSettings.ShieldGeneratorMute; if (RuleLog.IsOn()) { ModLog.Every("SoundLevels.EntryOf:51", 2.0, $"SoundLevels.EntryOf: returns {_r} (line 51)"); } return _r; }
-                case SoundSlider.ChickenLove: { var _r = ModSettings.ChickenLoveMute; if (RuleLog.IsOn()) { ModLog.Every("SoundLevels.EntryOf:52", 2.0, $"SoundLevels.EntryOf: returns {_r} (line 52)"); } return _r; }
-                case SoundSlider.Portal: { var _r = ModSettings.PortalMute; if (RuleLog.IsOn()) { ModLog.Every("SoundLevels.EntryOf:53", 2.0, $"SoundLevels.EntryOf: returns {_r} (line 53)"); } return _r; }
-                case SoundSlider.Music: { var _r = ModSettings.MusicMute; if (RuleLog.IsOn()) { ModLog.Every("SoundLevels.EntryOf:54", 2.0, $"SoundLevels.EntryOf: returns {_r} (line 54)"); } return _r; }
-                default: { var _r = ModSettings.EffectsMute; if (RuleLog.IsOn()) { ModLog.Every("SoundLevels.EntryOf:55", 2.0, $"SoundLevels.EntryOf: returns {_r} (line 55)"); } return _r; }
+                case SoundSlider.Master: { var result = ModSettings.MasterMute; if (RuleLog.IsOn()) { ModLog.Every("SoundLevels.EntryOf:48", 2.0, $"SoundLevels.EntryOf: returns {result} (line 48)"); } return result; }
+                case SoundSlider.Weather: { var result = ModSettings.WeatherMute; if (RuleLog.IsOn()) { ModLog.Every("SoundLevels.EntryOf:49", 2.0, $"SoundLevels.EntryOf: returns {result} (line 49)"); } return result; }
+                case SoundSlider.WolfPup: { var result = ModSettings.WolfPupMute; if (RuleLog.IsOn()) { ModLog.Every("SoundLevels.EntryOf:50", 2.0, $"SoundLevels.EntryOf: returns {result} (line 50)"); } return result; }
+                case SoundSlider.ShieldGenerator: { var result = ModSettings.ShieldGeneratorMute; if (RuleLog.IsOn()) { ModLog.Every("SoundLevels.EntryOf:51", 2.0, $"SoundLevels.EntryOf: returns {result} (line 51)"); } return result; }
+                case SoundSlider.ChickenLove: { var result = ModSettings.ChickenLoveMute; if (RuleLog.IsOn()) { ModLog.Every("SoundLevels.EntryOf:52", 2.0, $"SoundLevels.EntryOf: returns {result} (line 52)"); } return result; }
+                case SoundSlider.Portal: { var result = ModSettings.PortalMute; if (RuleLog.IsOn()) { ModLog.Every("SoundLevels.EntryOf:53", 2.0, $"SoundLevels.EntryOf: returns {result} (line 53)"); } return result; }
+                case SoundSlider.Music: { var result = ModSettings.MusicMute; if (RuleLog.IsOn()) { ModLog.Every("SoundLevels.EntryOf:54", 2.0, $"SoundLevels.EntryOf: returns {result} (line 54)"); } return result; }
+                default: { var result = ModSettings.EffectsMute; if (RuleLog.IsOn()) { ModLog.Every("SoundLevels.EntryOf:55", 2.0, $"SoundLevels.EntryOf: returns {result} (line 55)"); } return result; }
             }
         }
 
@@ -125,12 +125,12 @@ namespace SuperSoundSliderThingPlus.Features.Sound.Infrastructure
             if (RuleLog.IsOn()) { ModLog.Every("SoundLevels.ToSlider", 2.0, $"SoundLevels.ToSlider(category={category})"); }
             switch (category)
             {
-                case SoundCategory.Weather: { var _r = SoundSlider.Weather; if (RuleLog.IsOn()) { ModLog.Every("SoundLevels.ToSlider:67", 2.0, $"SoundLevels.ToSlider: returns {_r} (line 67)"); } return _r; }
-                case SoundCategory.WolfPup: { var _r = SoundSlider.WolfPup; if (RuleLog.IsOn()) { ModLog.Every("SoundLevels.ToSlider:68", 2.0, $"SoundLevels.ToSlider: returns {_r} (line 68)"); } return _r; }
-                case SoundCategory.ShieldGenerator: { var _r = SoundSlider.ShieldGenerator; if (RuleLog.IsOn()) { ModLog.Every("SoundLevels.ToSlider:69", 2.0, $"SoundLevels.ToSlider: returns {_r} (line 69)"); } return _r; }
-                case SoundCategory.ChickenLove: { var _r = SoundSlider.ChickenLove; if (RuleLog.IsOn()) { ModLog.Every("SoundLevels.ToSlider:70", 2.0, $"SoundLevels.ToSlider: returns {_r} (line 70)"); } return _r; }
-                case SoundCategory.Portal: { var _r = SoundSlider.Portal; if (RuleLog.IsOn()) { ModLog.Every("SoundLevels.ToSlider:71", 2.0, $"SoundLevels.ToSlider: returns {_r} (line 71)"); } return _r; }
-                default: { var _r = SoundSlider.Effects; if (RuleLog.IsOn()) { ModLog.Every("SoundLevels.ToSlider:72", 2.0, $"SoundLevels.ToSlider: returns {_r} (line 72)"); } return _r; }
+                case SoundCategory.Weather: { var result = SoundSlider.Weather; if (RuleLog.IsOn()) { ModLog.Every("SoundLevels.ToSlider:67", 2.0, $"SoundLevels.ToSlider: returns {result} (line 67)"); } return result; }
+                case SoundCategory.WolfPup: { var result = SoundSlider.WolfPup; if (RuleLog.IsOn()) { ModLog.Every("SoundLevels.ToSlider:68", 2.0, $"SoundLevels.ToSlider: returns {result} (line 68)"); } return result; }
+                case SoundCategory.ShieldGenerator: { var result = SoundSlider.ShieldGenerator; if (RuleLog.IsOn()) { ModLog.Every("SoundLevels.ToSlider:69", 2.0, $"SoundLevels.ToSlider: returns {result} (line 69)"); } return result; }
+                case SoundCategory.ChickenLove: { var result = SoundSlider.ChickenLove; if (RuleLog.IsOn()) { ModLog.Every("SoundLevels.ToSlider:70", 2.0, $"SoundLevels.ToSlider: returns {result} (line 70)"); } return result; }
+                case SoundCategory.Portal: { var result = SoundSlider.Portal; if (RuleLog.IsOn()) { ModLog.Every("SoundLevels.ToSlider:71", 2.0, $"SoundLevels.ToSlider: returns {result} (line 71)"); } return result; }
+                default: { var result = SoundSlider.Effects; if (RuleLog.IsOn()) { ModLog.Every("SoundLevels.ToSlider:72", 2.0, $"SoundLevels.ToSlider: returns {result} (line 72)"); } return result; }
             }
         }
 
