@@ -39,7 +39,7 @@ namespace SuperSoundSliderThingPlus.Integrations.Harmony
             // Record the playing ambient clip in the sound list.
             if (SoundList.On && ___m_ambientLoopSource.isPlaying && ___m_ambientLoopSource.clip != null)
             {
-                SoundList.Add("ambient", ___m_ambientLoopSource.clip.name);
+                SoundList.Add(SoundList.KindAmbient, ___m_ambientLoopSource.clip.name);
             }
 
             float factor = SoundLevels.Factor(SoundCategory.Weather);

@@ -87,7 +87,7 @@ namespace SuperSoundSliderThingPlus.Integrations.Harmony
 
             if (music != null && SoundList.On)
             {
-                SoundList.Add("music", music.m_name);
+                SoundList.Add(SoundList.KindMusic, music.m_name);
             }
         }
     }

@@ -64,7 +64,7 @@ internal static class ZsfxCustomUpdatePatch
         if (!entry.Listed && SoundList.On && ___m_audioSource.isPlaying)
         {
             entry.Listed = true;   //  set first
-            SoundList.Add("sound", entry.Generic ? entry.Name : __instance.gameObject.name);
+            SoundList.Add(SoundList.KindSound, entry.Generic ? entry.Name : __instance.gameObject.name);
         }
 
         // Example: category 0.5, custom slider 0.8 and equalizer gain 1.25 give a factor of 0.5.

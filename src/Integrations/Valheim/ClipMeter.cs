@@ -72,7 +72,7 @@ namespace SuperSoundSliderThingPlus.Integrations.Valheim
             }
 
             bool ready = estimate.Add(response.Value / playedVolume);
-            if (ready && estimate.Blocks == 40)
+            if (ready && estimate.Blocks == LoudnessEstimate.MaxBlocks)
             {
                 ModLog.Verbose("ClipMeter: '" + source.clip.name + "' learned, rms "
                     + estimate.Rms.ToString("F4") + " from " + estimate.Blocks + " blocks");

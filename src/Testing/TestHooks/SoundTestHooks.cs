@@ -6,6 +6,7 @@ using SuperSoundSliderThingPlus.Features.Sound.Infrastructure;
 using SuperSoundSliderThingPlus.Integrations.Harmony;
 using SuperSoundSliderThingPlus.Integrations.Valheim;
 using SuperSoundSliderThingPlus.Presentation.Hub.Commands;
+using SuperSoundSliderThingPlus.Presentation.Hub.Registration;
 using UnityEngine;
 
 namespace SuperSoundSliderThingPlus.Testing.TestHooks
@@ -32,7 +33,7 @@ namespace SuperSoundSliderThingPlus.Testing.TestHooks
         [TestHook("SuperSoundSliderThingPlus.sound.tab")]
         private static bool SoundTab()
         {
-            return KydlCore.Features.Hub.Contracts.KyHub.HasTab(ModInfo.Guid, "sound");
+            return KydlCore.Features.Hub.Contracts.KyHub.HasTab(ModInfo.Guid, HubTabs.SoundId);
         }
 
         /// <summary>
@@ -239,7 +240,7 @@ namespace SuperSoundSliderThingPlus.Testing.TestHooks
         private static string VolumeSetGame(double value)
         {
             // Writes the store only; unlike volume.setKey this does not move the mixers.
-            PlatformPrefs.SetFloat("MasterVolume", (float)value);
+            PlatformPrefs.SetFloat(GameVolume.MasterKey, (float)value);
             return "stored " + value;
         }
 

@@ -10,6 +10,7 @@ using KydlCore.Common;
 using SuperSoundSliderThingPlus.Configuration;
 using SuperSoundSliderThingPlus.Core;
 using SuperSoundSliderThingPlus.Features.Example.Application;
+using SuperSoundSliderThingPlus.Features.Example.Domain;
 using SuperSoundSliderThingPlus.Features.Example.Execution;
 using SuperSoundSliderThingPlus.Presentation.Hub.Registration;
 using SuperSoundSliderThingPlus.Presentation.Hub.ViewModels;
@@ -54,7 +55,7 @@ namespace SuperSoundSliderThingPlus.Features.Example.Infrastructure
         /// <summary>
         /// A plain local field.
         /// </summary>
-        internal float Value { get; private set; } = 5f;
+        internal float Value { get; private set; } = ExampleRules.Default;
 
         public string Id => FeatureId;
 

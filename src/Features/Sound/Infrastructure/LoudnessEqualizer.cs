@@ -43,7 +43,7 @@ internal static class LoudnessEqualizer
 
         float rms = ClipMeter.RmsOf(clip);
         // A reading at or below -1 is taken as no measurement, and the clip keeps its volume.
-        if (rms <= -1f) { if (RuleLog.IsOn()) ModLog.Every("LoudnessEqualizer.GainFor:31", 2.0, $"LoudnessEqualizer.GainFor: returns 1f (line 31) - inputs (clip={clip})"); return 1f; }
+        if (rms <= ClipMeter.Unknown) { if (RuleLog.IsOn()) ModLog.Every("LoudnessEqualizer.GainFor:31", 2.0, $"LoudnessEqualizer.GainFor: returns 1f (line 31) - inputs (clip={clip})"); return 1f; }
 
         OperationResponse<float> gain = LoudnessRules.Gain(rms, ModSettings.TargetRms.Value,
             ModSettings.MinGain.Value, ModSettings.MaxGain.Value);

@@ -278,9 +278,9 @@ namespace SuperSoundSliderThingPlus.Features.Sound.Infrastructure
         private static string KeyOf(SoundSlider slider)
         {
             if (RuleLog.IsOn()) { ModLog.Every("SoundFeature.KeyOf", 2.0, $"SoundFeature.KeyOf(slider={slider})"); }
-            if (slider == SoundSlider.Effects) { string result = "SfxVolume"; if (RuleLog.IsOn()) { ModLog.Every("SoundFeature.KeyOf:143", 2.0, $"SoundFeature.KeyOf: returns {result} (line 143)"); } return result; }
-            if (slider == SoundSlider.Music) { string result = "MusicVolume"; if (RuleLog.IsOn()) { ModLog.Every("SoundFeature.KeyOf:142", 2.0, $"SoundFeature.KeyOf: returns {result} (line 142)"); } return result; }
-            { string result = "MasterVolume"; if (RuleLog.IsOn()) { ModLog.Every("SoundFeature.KeyOf:144", 2.0, $"SoundFeature.KeyOf: returns {result} (line 144)"); } return result; }
+            if (slider == SoundSlider.Effects) { string result = GameVolume.SfxKey; if (RuleLog.IsOn()) { ModLog.Every("SoundFeature.KeyOf:143", 2.0, $"SoundFeature.KeyOf: returns {result} (line 143)"); } return result; }
+            if (slider == SoundSlider.Music) { string result = GameVolume.MusicKey; if (RuleLog.IsOn()) { ModLog.Every("SoundFeature.KeyOf:142", 2.0, $"SoundFeature.KeyOf: returns {result} (line 142)"); } return result; }
+            { string result = GameVolume.MasterKey; if (RuleLog.IsOn()) { ModLog.Every("SoundFeature.KeyOf:144", 2.0, $"SoundFeature.KeyOf: returns {result} (line 144)"); } return result; }
         }
 
         /// <summary>

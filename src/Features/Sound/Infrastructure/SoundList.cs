@@ -214,7 +214,7 @@ namespace SuperSoundSliderThingPlus.Features.Sound.Infrastructure
             // Reset or Restart.
             if (_path == null)
             {
-                _path = ModCache.File("SuperSoundSliderThingPlus", FileName);
+                _path = ModCache.File(ModInfo.Name, FileName);
             }
             string path = _path;
             if (RuleLog.IsOn())

@@ -24,7 +24,7 @@ namespace SuperSoundSliderThingPlus.Presentation.Hub.Registration
         internal static bool RegisterModPage(ConfigFile config)
         {
             // The result reflects only the settings tab; setting the title has no result to check.
-            KyHub.SetModTitle(ModInfo.Guid, "SuperSoundSliderThingPlus", null);
+            KyHub.SetModTitle(ModInfo.Guid, ModInfo.Name, null);
 
             KyTab settings = KyHub.AddTab(ModInfo.Guid, SettingsId,
                 Loc.T("supersoundsliderthingplus_tab_settings"),

@@ -1,4 +1,5 @@
 using KydlCore.Core;
+using SuperSoundSliderThingPlus.Features.Example.Domain;
 using SuperSoundSliderThingPlus.Features.Example.Infrastructure;
 using SuperSoundSliderThingPlus.Presentation.Hub.Commands;
 using SuperSoundSliderThingPlus.Ui;
@@ -14,8 +15,8 @@ namespace SuperSoundSliderThingPlus.Presentation.Hub.ViewModels
             // the feature directly.
             return new ExamplePage(
                 feature.Value,
-                0f,
-                10f,
+                ExampleRules.Min,
+                ExampleRules.Max,
                 v => ExampleCommands.SetValue(commands, v));
         }
     }
