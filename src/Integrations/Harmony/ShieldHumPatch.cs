@@ -41,7 +41,7 @@ namespace SuperSoundSliderThingPlus.Integrations.Harmony
             return result;
         }
 
-        private static UnityEngine.AudioSource _tracked;
+        private static AudioSource _tracked;
         private static float _baseVolume;
         /// <summary>
         /// -1 until the first shield hum update has applied a volume.

@@ -167,7 +167,7 @@ namespace SuperSoundSliderThingPlus.Features.Music.Infrastructure
             // instead lets the closest rule allow: own 0, nearest infinity, 0 is not beaten.
             if (caller == null) nearestOther = float.PositiveInfinity; // the comparison needs a caller yet
             // A missing config entry gives the enum value 0.
-            MusicOverlapMode mode = (MusicOverlapMode)(ModSettings.PoiOverlap != null ? (int)ModSettings.PoiOverlap.Value : 0);
+            MusicOverlapMode mode = ModSettings.PoiOverlap != null ? ModSettings.PoiOverlap.Value : default;
 
             bool allow = MusicOverlapRules.Allow(mode, bossMusicActive, otherPlaying, own, nearestOther);
             // Only an allowed track is remembered, with unscaled time so game pause or time scale
