@@ -8,7 +8,7 @@ using SuperSoundSliderThingPlus.Presentation.Hub.Registration;
 
 namespace SuperSoundSliderThingPlus.Bootstrap
 {
-    // The ONE place that knows the full feature list (PROJECT_RULES.md 9: all wiring in
+    // The ONE place that knows the full feature list (all wiring in
     // Bootstrap). Configuration binding (ModSettings.Bind) stays separate because hub
     // pages take the config file.
     //
@@ -52,7 +52,7 @@ namespace SuperSoundSliderThingPlus.Bootstrap
             return hub && started;
         }
 
-        // Verbose trace only: a fresh install is a no-op (PROJECT_RULES.md 2), so no log
+        // Verbose trace only: a fresh install is a no-op, so no log
         // at Info.
         internal bool Refresh()
         {

@@ -6,8 +6,7 @@ using SuperSoundSliderThingPlus.Features.Sound.Infrastructure;
 namespace SuperSoundSliderThingPlus.Configuration
 {
     // The player's settings, saved to the BepInEx config file. KydlCore.Common.Tunable<float>
-    // bounds the range and keeps the value across restarts (PROJECT_RULES 11, map:
-    // "one float cap-clamped to a range, default mid").
+    // bounds the range and keeps the value across restarts.
     //
     internal static class ModSettings
     {
@@ -172,7 +171,7 @@ namespace SuperSoundSliderThingPlus.Configuration
                 new ConfigDescription(description, new AcceptableValueRange<float>(0f, 100f)));
         }
 
-        // The example setting (PROJECT_RULES.md 11): 0-10 float, capped-clamped, with the
+        // The example setting: 0-10 float, capped-clamped, with the
         // range showing on the slider.
         public static readonly Tunable<float> ExampleSpeed = new Tunable<float>(
             "Example", "ExampleSpeed", 1f, 0f, 10f,

@@ -16,11 +16,10 @@ namespace SuperSoundSliderThingPlus.Features.Example.Application
 {
     // Owns one OperationPipeline: validate - decide - execute under owner authority.
     // Extra checks go with .Validate(label, rule), never as a second ad-hoc guard.
-    // Mechanical magic word (allowed): NoCommand.
     //
     /// <summary>
     /// Runs the pipeline, then hands the result to the executor only when it says so. A rejection
-    /// goes straight back to the caller (COM-SHP).
+    /// goes straight back to the caller.
     /// </summary>
     internal sealed class SetExampleValueHandler : ICommandHandler<SetExampleValueCommand, float>
     {

@@ -59,7 +59,7 @@ namespace SuperSoundSliderThingPlus.Features.Example.Infrastructure
 
         public string Id => FeatureId;
 
-        /// <summary>Whether the feature may run (FEAT-CFG).</summary>
+        /// <summary>Whether the feature may run.</summary>
         public bool IsEnabled()
         {
             return ModSettings.FeatureOn(null);

@@ -2,7 +2,7 @@ using KydlCore.Core;
 
 namespace SuperSoundSliderThingPlus.Features.Example.Infrastructure
 {
-    // Single-player ownership (PROJECT_RULES.md 4): the local client always owns its own
+    // Single-player ownership: the local client always owns its own
     // world.
     //
     internal sealed class LocalOwnership : IOwnership

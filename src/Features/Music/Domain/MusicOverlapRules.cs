@@ -12,7 +12,7 @@ namespace SuperSoundSliderThingPlus.Features.Music.Domain
 {
     /// <summary>
     /// When a POI's music may play ALONGSIDE another's. The pure decision only - nothing here
-    /// touches MusicMan (MSC-002).
+    /// touches MusicMan.
     /// </summary>
     internal static class MusicOverlapRules
     {
@@ -31,7 +31,7 @@ namespace SuperSoundSliderThingPlus.Features.Music.Domain
         {
             if (RuleLog.IsOn()) Every($"{nameof(MusicOverlapRules)}.{nameof(Allow)}", 2d, $"MusicOverlapRules.Allow(mode={mode}, boss={bossMusicActive}, otherPlaying={otherPoiPlaying}, own={ownDistance}m, nearestOther={nearestOtherDistance}m)");
             // Checked before the mode, so even Both mode yields to boss or event music.
-            if (bossMusicActive) return false; // nothing is allowed over boss music (MSC-002)
+            if (bossMusicActive) return false; // nothing is allowed over boss music
             // KeepPlaying ignores distances: the new track may start only when no other POI track
             // is active.
             if (mode == MusicOverlapMode.KeepPlaying) { bool allowed = !otherPoiPlaying; if (RuleLog.IsOn()) Verbose($"{nameof(MusicOverlapRules)}.{nameof(Allow)}: returns {allowed} (line 26)"); return allowed; }
@@ -43,10 +43,10 @@ namespace SuperSoundSliderThingPlus.Features.Music.Domain
             // distance is NaN, since every comparison with NaN is false.
             bool result = !(nearestOtherDistance < ownDistance);
             if (RuleLog.IsOn()) Verbose($"{nameof(MusicOverlapRules)}.{nameof(Allow)}: returns {result} (line 27)");
-            return result; // closest wins; a tie lets this one play (MSC-002)
+            return result; // closest wins; a tie lets this one play
         }
 
-        /// <summary>Does the track's name contain "boss"? (MSC-002)</summary>
+        /// <summary>Does the track's name contain "boss"?</summary>
         internal static bool IsBossTrack(string trackName)
         {
             // Ordinal ignore-case search, so "BossFight" and "theBOSS" both match; null or empty

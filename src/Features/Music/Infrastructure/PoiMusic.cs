@@ -22,7 +22,7 @@ using static KydlCore.Common.ModLog;
 namespace SuperSoundSliderThingPlus.Features.Music.Infrastructure
 {
     /// <summary>
-    /// Which soundmark's music is allowed to play (GAME-003), and when a second may start
+    /// Which soundmark's music is allowed to play, and when a second may start
     /// alongside it. Every <c>MusicVolume</c> in the world registers itself here on wake;
     /// Valheim's own <c>MusicMan.UpdateMusic</c> carries the verdict out through
     /// <see cref="MusicFeature"/>.
@@ -139,7 +139,7 @@ namespace SuperSoundSliderThingPlus.Features.Music.Infrastructure
             if (!MusicFeature.Running || !ModSettings.PoiMusicOn || music == null || string.IsNullOrEmpty(name))
             {
                 if (RuleLog.IsOn()) Verbose($"{nameof(PoiMusic)}.{nameof(Allow)}: returns true (line 57) - inputs (music={music}, name={name})");
-                return true; // feature off: Valheim's behaviour (GAME-OCE)
+                return true; // feature off: Valheim's behaviour
             }
 
             // With no local player the position falls back to the origin, but then own is 0 and
@@ -205,7 +205,7 @@ namespace SuperSoundSliderThingPlus.Features.Music.Infrastructure
             bool active = playing || heard || recent;
             // Once inactive, the record is dropped, so later calls return false at the first check
             // without reading MusicMan.
-            if (!active) _poiTrack = string.Empty; // forget it, this world has moved on (MSC-001)
+            if (!active) _poiTrack = string.Empty; // forget it, this world has moved on
             if (RuleLog.IsOn()) Every("PoiMusic.Active", 2d, $"{nameof(PoiMusic)}.{nameof(OtherPoiTrackActive)}: returns {active} - last POI track playing={playing}, queued={heard}, allowed {Time.unscaledTime - _poiTrackAt:0.0}s ago");
             return active;
         }
@@ -240,7 +240,7 @@ namespace SuperSoundSliderThingPlus.Features.Music.Infrastructure
                 if (other == null || other == caller || string.IsNullOrEmpty(other.m_musicName) || other.m_musicName == name) continue;
                 // The game's own inside flag is read through the field ref, so only soundmarks
                 // whose collider the player is in are measured.
-                if (!Inside(other)) continue; // only a soundmark you are standing in counts (MSC-002)
+                if (!Inside(other)) continue; // only a soundmark you are standing in counts
 
                 float d = Vector3.Distance(other.transform.position, at);
                 // The result stays infinity when no soundmark qualifies, which MusicOverlapRules

@@ -13,8 +13,7 @@ namespace SuperSoundSliderThingPlus.Features.Sound.Execution
     // Applies one slider, and only while this plugin is still the owner of
     // it. When another plugin takes a slider over, this one stops applying
     // and says so in its result - it never takes the slider back.
-    // Puts a mute level onto a game slider, behind the owner check (PROJECT_RULES 4:
-    // owner-authoritative).
+    // Puts a mute level onto a game slider, behind the owner check.
     //
     internal sealed class MuteExecutor
     {

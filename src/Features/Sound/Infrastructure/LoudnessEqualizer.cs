@@ -19,7 +19,7 @@ namespace SuperSoundSliderThingPlus.Features.Sound.Infrastructure;
 /// The bridge between the ClipMeter (measures) and the patch (applies): turns a clip's
 /// loudness into the gain the volume chain multiplies in, behind the single Equalize Loudness gate.
 /// </summary>
-// The one gate between the meter, the rules, and the audio source. Off by default: while the setting is off, clips are not metered and every gain is 1.0.
+// The one gate between the meter, the rules, and the audio source. While the setting is off, clips are not metered and every gain is 1.0.
 internal static class LoudnessEqualizer
 {
     /// <summary>The feature runs and its .cfg option is on this pass.</summary>
