@@ -247,11 +247,8 @@ namespace SuperSoundSliderThingPlus.Features.Music.Infrastructure
                 // reads as no other POI nearby.
                 if (d < nearest) nearest = d;
             }
-            {
-                float result = nearest;
-                if (RuleLog.IsOn()) Verbose($"{nameof(PoiMusic)}.{nameof(NearestOther)}: returns {result} (line 86)");
-                return result;
-            }
+            if (RuleLog.IsOn()) Verbose($"{nameof(PoiMusic)}.{nameof(NearestOther)}: returns {nearest} (line 86)");
+            return nearest;
         }
 
         /// <summary>Logs a changed verdict once; a repeated one only to the debug log, at most every five seconds.</summary>

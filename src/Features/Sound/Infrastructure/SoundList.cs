@@ -216,12 +216,11 @@ namespace SuperSoundSliderThingPlus.Features.Sound.Infrastructure
             {
                 _path = ModCache.File(ModInfo.Name, FileName);
             }
-            string path = _path;
             if (RuleLog.IsOn())
             {
-                ModLog.Every("SoundList.Path:65", 2.0, "SoundList.Path: returns " + path + " (line 65)");
+                ModLog.Every("SoundList.Path:65", 2.0, "SoundList.Path: returns " + _path + " (line 65)");
             }
-            return path;
+            return _path;
         }
 
         // Reads the file into the record once, tolerating a missing or unreadable one.
